@@ -607,8 +607,8 @@ public class Log
 
     static void PrintText(string text, int time)
     {
-        UI.Notify(text);
-        UI.ShowSubtitle(text);
+        GTA.UI.Notification.Show(text);
+        GTA.UI.Screen.ShowSubtitle(text);
     }
 
     public static void Write(bool print, object message)

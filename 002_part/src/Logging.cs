@@ -35,8 +35,8 @@ public static class Logging
     /// </summary>
     private static void PrintText(string text, int time)
     {
-        GTA.UI.Notify(text);
-        GTA.UI.ShowSubtitle(text);
+        GTA.UI.Notification.Show(text);
+        GTA.UI.Screen.ShowSubtitle(text);
     }
 
     /// <summary>

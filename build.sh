@@ -1,0 +1,24 @@
+#!/usr/bin/env bash
+# Builds the stand-ins and the three parts, and lays out the game folder in game/:
+#   game/ScriptHost.exe, game/ScriptHookVDotNet3.dll  the host stand-in and the API stand-in
+#   game/scripts/*.dll and sample configs            the parts, as the host loads them
+# With "test", it also builds and runs the tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+
+dotnet build stubs/ScriptHost/ScriptHost.csproj -nologo -v q -o game
+for part in 001_part/LiveryChanger.csproj 002_part/ParkedCarReplacement.csproj; do
+	dotnet build "$part" -nologo -v q
+done
+
+# The parts name their folders the Windows way (Scripts\LiveryChanger); on this file system those are
+# other names, so the game folder gets them as links to the real folders.
+ln -sfn scripts game/Scripts
+ln -sfn scripts/LiveryChanger 'game/Scripts\LiveryChanger'
+
+if [ "${1:-}" = "test" ]; then
+	dotnet build tests/Tests.csproj -nologo -v q
+	runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -n 1)
+	mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none
+fi

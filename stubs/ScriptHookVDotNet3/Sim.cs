@@ -1,0 +1,375 @@
+// Stand-in for the game behind the script host: a plain in-memory world that the API stand-in reads and
+// writes. Entities live here by handle; the wrappers in Entities.cs only carry the handle.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GTA.Math;
+
+namespace GTA;
+
+public enum ThingKind { Ped, Vehicle, Prop, Pickup }
+
+/// <summary>One entity of the world, kept by handle.</summary>
+public sealed class Thing
+{
+	public int Handle;
+	public ThingKind Kind;
+	public int ModelHash;
+	public Vector3 Position;
+	public float Heading;
+	public Vector3 Velocity;
+	public int Health = 200;
+	public int MaxHealth = 200;
+	public int Armor;
+	public bool IsPersistent;
+	public int Alpha = 255;
+	public bool IsVisible = true;
+	public bool IsMissionEntity;
+	public int PopulationType;
+
+	// vehicles
+	public int Livery = -1;
+	public int LockStatus;
+	public int PlateIndex;
+	public string PlateText = "";
+	public int PrimaryColor, SecondaryColor;
+	public bool SirenActive, EngineRunning, SearchLightOn, InteriorLightOn;
+	public readonly SortedDictionary<int, int> Seats = new SortedDictionary<int, int>();
+
+	// peds
+	public int VehicleHandle;
+	public int Seat = -2;
+	public int LastVehicleHandle;
+	public readonly int[,] Components = new int[12, 3];
+	public readonly int[,] Props = new int[14, 2];
+	public int RelationshipGroup;
+	public readonly Dictionary<uint, int> Weapons = new Dictionary<uint, int>();
+	public uint CurrentWeapon = 0xA2719263;
+	public string Task = "";
+	public int TaskTarget;
+	public Vector3 TaskPosition;
+
+	public int Blip;
+
+	public bool IsDead => Health <= 0;
+	public ModelInfo Model => Sim.GetModel(ModelHash);
+
+	public Thing()
+	{
+		for (var i = 0; i < 14; i++) Props[i, 0] = -1;
+	}
+}
+
+/// <summary>What the world knows of a model: its kind, and for vehicles their class, seats and liveries.</summary>
+public sealed class ModelInfo
+{
+	public string Name;
+	public int Hash;
+	public ThingKind Kind;
+	public VehicleClass Class;
+	public int Seats = 4;
+	public int Liveries;
+	public float Height = 1.5f;
+
+	public bool IsVehicle => Kind == ThingKind.Vehicle;
+	public bool IsPed => Kind == ThingKind.Ped;
+	public bool IsHelicopter => IsVehicle && Class == VehicleClass.Helicopters;
+	public bool IsPlane => IsVehicle && Class == VehicleClass.Planes;
+	public bool IsBoat => IsVehicle && Class == VehicleClass.Boats;
+	public bool IsBike => IsVehicle && (Class == VehicleClass.Motorcycles || Class == VehicleClass.Cycles);
+}
+
+/// <summary>A named zone of the map: a box with the zone code and its broad map area.</summary>
+public sealed class Zone
+{
+	public string Name;
+	public string Area;
+	public float MinX, MinY, MaxX, MaxY;
+	public bool Contains(Vector3 p) => p.X >= MinX && p.X <= MaxX && p.Y >= MinY && p.Y <= MaxY;
+}
+
+public sealed class BlipThing
+{
+	public int Handle;
+	public int Entity;
+	public Vector3 Position;
+	public float Radius;
+	public int Sprite = 1;
+	public int Color;
+	public float Scale = 1f;
+	public string Name = "";
+	public int Alpha = 255;
+	public bool Flashing;
+	public bool ShowHeading;
+	public int Display = 2;
+	public int Priority;
+	public float Rotation;
+}
+
+/// <summary>The world: entities, the player, zones, water, the clock, and everything the game shows.</summary>
+public static class Sim
+{
+	public static Random Random = new Random(1);
+	public static readonly Dictionary<int, Thing> Things = new Dictionary<int, Thing>();
+	public static readonly Dictionary<int, BlipThing> Blips = new Dictionary<int, BlipThing>();
+	public static readonly Dictionary<int, ModelInfo> Models = new Dictionary<int, ModelInfo>();
+	public static readonly List<Zone> Zones = new List<Zone>();
+	public static readonly List<string> Notifications = new List<string>();
+	public static readonly List<string> Subtitles = new List<string>();
+	public static string DefaultZone = "DOWNT";
+	public static string DefaultArea = "City";
+	/// <summary>Water covers everything west of this X (the sea), at height 0.</summary>
+	public static float WaterWestOfX = -3000f;
+	public static float GroundHeight = 30f;
+	public static int GameTime;
+	public static int FrameTime = 100;
+	public static int PlayerPed;
+	public static int WantedLevel;
+	public static int MaxWantedLevel = 5;
+	public static Vector3 WantedCentre;
+	public static int NextHandle = 1;
+	public static int NextBlip = 1;
+
+	/// <summary>Everything the game shows or changes that the host prints.</summary>
+	public static event Action<string> Printed;
+
+	public static void Print(string line) => Printed?.Invoke(line);
+
+	static Sim() => Reset();
+
+	public static void Reset()
+	{
+		Things.Clear();
+		Blips.Clear();
+		Models.Clear();
+		Zones.Clear();
+		Notifications.Clear();
+		Subtitles.Clear();
+		GameTime = 0;
+		WantedLevel = 0;
+		NextHandle = 1;
+		NextBlip = 1;
+		foreach (var line in ModelCatalogue.Split('\n'))
+		{
+			var f = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			if (f.Length >= 2) DefineModel(f[0], f[1], f.Skip(2).ToArray());
+		}
+		PlayerPed = Create(ThingKind.Ped, Joaat("player_zero"), new Vector3(0, 0, GroundHeight), 0).Handle;
+		Things[PlayerPed].IsPersistent = true;
+	}
+
+	/// <summary>Models the plain world knows. A line is: name kind [class] [seats=N] [liveries=N].</summary>
+	const string ModelCatalogue = @"
+player_zero ped
+s_m_y_cop_01 ped
+s_f_y_cop_01 ped
+s_m_y_sheriff_01 ped
+s_m_y_hwaycop_01 ped
+s_m_y_swat_01 ped
+s_m_y_marine_01 ped
+s_m_y_pilot_01 ped
+s_m_m_pilot_02 ped
+s_m_y_uscg_01 ped
+a_c_shepherd ped
+a_m_y_business_01 ped
+g_m_y_ballasout_01 ped
+police vehicle Emergency seats=4 liveries=0
+police2 vehicle Emergency seats=4 liveries=0
+police3 vehicle Emergency seats=4 liveries=0
+police4 vehicle Emergency seats=4 liveries=0
+policet vehicle Emergency seats=8 liveries=0
+policeb vehicle Motorcycles seats=1 liveries=0
+sheriff vehicle Emergency seats=4 liveries=0
+sheriff2 vehicle Emergency seats=4 liveries=0
+fbi vehicle Emergency seats=4 liveries=0
+fbi2 vehicle Emergency seats=4 liveries=0
+riot vehicle Emergency seats=8 liveries=0
+pranger vehicle Emergency seats=4 liveries=0
+polmav vehicle Helicopters seats=4 liveries=2
+annihilator vehicle Helicopters seats=4 liveries=0
+buzzard vehicle Helicopters seats=4 liveries=0
+buzzard2 vehicle Helicopters seats=4 liveries=0
+valkyrie vehicle Helicopters seats=4 liveries=0
+frogger vehicle Helicopters seats=4 liveries=0
+savage vehicle Helicopters seats=4 liveries=0
+lazer vehicle Planes seats=1 liveries=0
+hydra vehicle Planes seats=1 liveries=0
+titan vehicle Planes seats=12 liveries=0
+rhino vehicle Military seats=1 liveries=0
+apc vehicle Military seats=4 liveries=0
+barracks vehicle Military seats=10 liveries=0
+crusader vehicle Military seats=4 liveries=0
+predator vehicle Boats seats=4 liveries=0
+dinghy vehicle Boats seats=4 liveries=0
+submersible vehicle Boats seats=1 liveries=0
+adder vehicle Super seats=2 liveries=0
+blista vehicle Compacts seats=4 liveries=0
+asea vehicle Sedans seats=4 liveries=0
+prop_roadcone02a prop
+p_ld_stinger_s prop
+prop_barrier_work05 prop
+";
+
+	public static ModelInfo DefineModel(string name, string kind, params string[] options)
+	{
+		var info = new ModelInfo { Name = name, Hash = Joaat(name), Kind = (ThingKind)Enum.Parse(typeof(ThingKind), kind, true) };
+		foreach (var o in options)
+		{
+			var kv = o.Split('=');
+			if (kv.Length == 1) info.Class = (VehicleClass)Enum.Parse(typeof(VehicleClass), o, true);
+			else if (kv[0] == "seats") info.Seats = int.Parse(kv[1]);
+			else if (kv[0] == "liveries") info.Liveries = int.Parse(kv[1]);
+			else if (kv[0] == "height") info.Height = float.Parse(kv[1], System.Globalization.CultureInfo.InvariantCulture);
+		}
+		Models[info.Hash] = info;
+		return info;
+	}
+
+	public static ModelInfo GetModel(int hash) => Models.TryGetValue(hash, out var m) ? m : null;
+
+	/// <summary>The game's one-at-a-time hash of a lower-cased name.</summary>
+	public static int Joaat(string text)
+	{
+		uint hash = 0;
+		foreach (var c in text.ToLowerInvariant())
+		{
+			hash += c;
+			hash += hash << 10;
+			hash ^= hash >> 6;
+		}
+		hash += hash << 3;
+		hash ^= hash >> 11;
+		hash += hash << 15;
+		return unchecked((int)hash);
+	}
+
+	public static Thing Get(int handle) => Things.TryGetValue(handle, out var t) ? t : null;
+
+	public static Thing Create(ThingKind kind, int modelHash, Vector3 position, float heading)
+	{
+		var t = new Thing { Handle = NextHandle++, Kind = kind, ModelHash = modelHash, Position = position, Heading = heading };
+		if (kind == ThingKind.Vehicle)
+		{
+			t.Health = t.MaxHealth = 1000;
+			t.Livery = (t.Model?.Liveries ?? 0) > 0 ? 0 : -1;
+		}
+		Things[t.Handle] = t;
+		if (PlayerPed != 0) Print($"created {Describe(t)}");
+		return t;
+	}
+
+	public static void Delete(int handle)
+	{
+		var t = Get(handle);
+		if (t == null || handle == PlayerPed) return;
+		if (t.Kind == ThingKind.Vehicle)
+			foreach (var p in t.Seats.Values.ToList()) LeaveVehicle(p);
+		if (t.VehicleHandle != 0) LeaveVehicle(handle);
+		foreach (var b in Blips.Values.Where(b => b.Entity == handle).ToList()) RemoveBlip(b.Handle);
+		Things.Remove(handle);
+		Print($"deleted {Describe(t)}");
+	}
+
+	public static void PutInVehicle(int ped, int vehicle, int seat)
+	{
+		var p = Get(ped);
+		var v = Get(vehicle);
+		if (p == null || v == null) return;
+		if (p.VehicleHandle != 0) LeaveVehicle(ped);
+		if (seat == -2) seat = FreeSeat(v);
+		if (seat < -1 || v.Seats.ContainsKey(seat)) return;
+		v.Seats[seat] = ped;
+		p.VehicleHandle = vehicle;
+		p.LastVehicleHandle = vehicle;
+		p.Seat = seat;
+		p.Position = v.Position;
+	}
+
+	public static int FreeSeat(Thing v)
+	{
+		var seats = v.Model?.Seats ?? 4;
+		for (var s = -1; s < seats - 1; s++)
+			if (!v.Seats.ContainsKey(s)) return s;
+		return -3;
+	}
+
+	public static void LeaveVehicle(int ped)
+	{
+		var p = Get(ped);
+		if (p == null || p.VehicleHandle == 0) return;
+		var v = Get(p.VehicleHandle);
+		if (v != null) v.Seats.Remove(p.Seat);
+		p.VehicleHandle = 0;
+		p.Seat = -2;
+	}
+
+	public static int AddBlip(int entity, Vector3 position, float radius = 0)
+	{
+		var b = new BlipThing { Handle = NextBlip++, Entity = entity, Position = position, Radius = radius };
+		Blips[b.Handle] = b;
+		var t = Get(entity);
+		if (t != null) t.Blip = b.Handle;
+		Print($"blip {b.Handle} added " + (t != null ? $"on {Describe(t)}" : $"at {position}"));
+		return b.Handle;
+	}
+
+	public static void RemoveBlip(int handle)
+	{
+		if (!Blips.TryGetValue(handle, out var b)) return;
+		Blips.Remove(handle);
+		var t = Get(b.Entity);
+		if (t != null && t.Blip == handle) t.Blip = 0;
+		Print($"blip {handle} removed");
+	}
+
+	public static void Notify(string text)
+	{
+		Notifications.Add(text);
+		Print($"notification: {text}");
+	}
+
+	public static void Subtitle(string text)
+	{
+		Subtitles.Add(text);
+		Print($"subtitle: {text}");
+	}
+
+	public static Zone ZoneAt(Vector3 p) => Zones.LastOrDefault(z => z.Contains(p));
+	public static string ZoneName(Vector3 p) => ZoneAt(p)?.Name ?? DefaultZone;
+	public static string MapArea(Vector3 p) => ZoneAt(p)?.Area ?? DefaultArea;
+	public static bool IsWater(Vector3 p) => p.X < WaterWestOfX;
+	public static float GroundZ(Vector3 p) => IsWater(p) ? -20f : GroundHeight;
+
+	public static string ModelName(int hash) => GetModel(hash)?.Name ?? $"0x{hash:X8}";
+
+	public static string Describe(Thing t)
+	{
+		var text = $"{t.Kind.ToString().ToLowerInvariant()} #{t.Handle} {ModelName(t.ModelHash)} at ({t.Position.X:0.#}, {t.Position.Y:0.#}, {t.Position.Z:0.#}) heading {t.Heading:0.#}";
+		if (t.Kind == ThingKind.Vehicle)
+		{
+			text += $" livery {t.Livery} lock {t.LockStatus} plate {t.PlateIndex}";
+			if (t.Seats.Count > 0) text += " crew " + string.Join(",", t.Seats.Select(s => $"{s.Key}:#{s.Value}"));
+		}
+		if (t.Kind == ThingKind.Ped)
+		{
+			var comps = Enumerable.Range(0, 12).Where(i => t.Components[i, 0] != 0 || t.Components[i, 1] != 0).Select(i => $"c{i}={t.Components[i, 0]}/{t.Components[i, 1]}");
+			var props = Enumerable.Range(0, 14).Where(i => t.Props[i, 0] >= 0).Select(i => $"p{i}={t.Props[i, 0]}/{t.Props[i, 1]}");
+			var parts = comps.Concat(props).ToList();
+			if (parts.Count > 0) text += " " + string.Join(" ", parts);
+			if (t.VehicleHandle != 0) text += $" in #{t.VehicleHandle} seat {t.Seat}";
+			if (t.Weapons.Count > 0) text += " weapons " + string.Join(",", t.Weapons.Keys.Select(w => $"0x{w:X8}"));
+		}
+		if (t.IsPersistent) text += " persistent";
+		if (t.IsDead) text += " dead";
+		return text;
+	}
+
+	/// <summary>One line per entity and blip, and the player's state.</summary>
+	public static IEnumerable<string> DescribeWorld()
+	{
+		var player = Get(PlayerPed);
+		yield return $"time {GameTime} player #{PlayerPed} at ({player.Position.X:0.#}, {player.Position.Y:0.#}, {player.Position.Z:0.#}) wanted {WantedLevel} zone {ZoneName(player.Position)} area {MapArea(player.Position)}";
+		foreach (var t in Things.Values) yield return Describe(t);
+		foreach (var b in Blips.Values) yield return $"blip {b.Handle} sprite {b.Sprite} color {b.Color} scale {b.Scale} name '{b.Name}'" + (b.Entity != 0 ? $" on #{b.Entity}" : $" at {b.Position}");
+	}
+}

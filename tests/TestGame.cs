@@ -1,0 +1,52 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using ScriptHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>A copy of the built game folder in a temporary directory, with the host running on it in a domain of its own.</summary>
+public sealed class TestGame : IDisposable
+{
+	public readonly string Dir = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
+	GameSession session;
+
+	public TestGame()
+	{
+		var built = AppDomain.CurrentDomain.BaseDirectory;
+		while (!File.Exists(Path.Combine(built, "game", "ScriptHost.exe"))) built = Path.GetDirectoryName(built.TrimEnd('/'));
+		Process.Start("cp", $"-a \"{Path.Combine(built, "game")}\" \"{Dir}\"").WaitForExit();
+	}
+
+	public string Path_(string relative) => Path.Combine(Dir, relative);
+	public string Read(string relative) => File.ReadAllText(Path_(relative));
+	public void Write(string relative, string text) => File.WriteAllText(Path_(relative), text);
+
+	/// <summary>Starts the host on the folder: loads the parts and creates their scripts. Returns what it printed.</summary>
+	public string Start()
+	{
+		session = new GameSession(Dir);
+		return session.Startup;
+	}
+
+	public string Run(params string[] commands) => session.Run(string.Join("\n", commands));
+
+	/// <summary>The world's one-line description of an entity.</summary>
+	public string Show(int handle) => Run($"show #{handle}").Trim();
+
+	/// <summary>The handle of the entity that a 'vehicle' or 'ped' command placed.</summary>
+	public static int Placed(string output) => int.Parse(Regex.Match(output, @"placed \w+ #(\d+)").Groups[1].Value);
+
+	/// <summary>The handles of the entities of that model that the output tells were created.</summary>
+	public static int[] Created(string output, string model) =>
+		Regex.Matches(output, $@"created \w+ #(\d+) {model} ").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+
+	public void Dispose()
+	{
+		session?.Dispose();
+		Directory.Delete(Dir, true);
+	}
+}
