@@ -22,6 +22,8 @@ using SixStar.NativeOverrides;
 using SixStar.Objects;
 using static SixStar.SpawnQueue;
 
+namespace SixStar;
+
 public partial class SixStarResponse : Script
 {
 	
@@ -220,7 +222,7 @@ public partial class SixStarResponse : Script
 			Log.Write(Log.Level.INFO, "", "");
 			Log.Write(Log.Level.INFO, base.Name, "Main Thread: Initialized");
 			Log.Write(Log.Level.INFO, "", "");
-			foreach (string line in MySettings.WriteBuffer)
+			foreach (string line in MySettings.WriteTemp)
 			{
 				Log.Write(Log.Level.INFO, "Startup", line);
 			}

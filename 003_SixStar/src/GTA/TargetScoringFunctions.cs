@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using GTA.Math;
-using SixStar.Memory;
+using static SixStar.Memory;
 
 namespace GTA;
 

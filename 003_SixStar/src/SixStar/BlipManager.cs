@@ -7,10 +7,9 @@ using EasyHook;
 using SixStar.Objects;
 
 using static SixStar.Extensions;
-using static SixStar.ExtraExtensions;
-using static SixStar.MemoryExtensions;
+using static ExtraExtensions;
+using static MemoryExtensions;
 using static SixStar.Objects.Storage;
-using static SixStar.Objects.VectorComparers;
 
 namespace SixStar
 {

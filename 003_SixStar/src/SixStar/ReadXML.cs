@@ -5,7 +5,7 @@ using GTA;
 using GTA.Math;
 using SixStar.Enums;
 using SixStar.Helpers;
-using SixStar.Helpers.Geometry;
+using static SixStar.Helpers.Geometry;
 using SixStar.Objects;
 using System.Xml.Linq;
 using System.Linq;

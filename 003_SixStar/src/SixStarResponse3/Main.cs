@@ -1,4 +1,4 @@
-namespace SixStarResponse3
+namespace SixStar
 {
     using GTA;
     using GTA.Math;
@@ -8,43 +8,49 @@ namespace SixStarResponse3
     using System.Diagnostics;
     using System.Globalization;
     using System.Collections.Generic;
+    using SixStar.Objects;
 
     public static class Log
     {
         /// <summary>
+        /// Ordered by importance: a message below MySettings.LogPrintLevel is not written.
+        /// </summary>
+        public enum Level { VERBOSE, DEBUG, INFO, WARN, ERROR, SPECIAL }
+
+        /// <summary>
         /// Messages are written to the log file only, never shown on screen.
         /// </summary>
-        public static void Write(object source, object text)
+        public static void Write(Level level, object logObject, object text)
         {
-            // Every overload checks Debug first, so nothing is formatted, shown or written while
-            // debugging is off.
-            if (!MySettings.Debug) return;
-            Send(source, text, false);
+            // Every overload checks Debug and the level first, so nothing is formatted, shown or
+            // written while debugging is off or for a level below LogPrintLevel.
+            if (!MySettings.Debug || level < MySettings.LogPrintLevel) return;
+            Send(logObject, text, false);
         }
-        public static void Write(bool print, object source, object text)
+        public static void Write(bool print, Level level, object logObject, object text)
         {
-            if (!MySettings.Debug) return;
-            Send(source, text, print);
+            if (!MySettings.Debug || level < MySettings.LogPrintLevel) return;
+            Send(logObject, text, print);
         }
-        public static void Write(bool print, object source, string format, object arg1)
+        public static void Write(bool print, Level level, object logObject, string format, object arg1)
         {
-            if (!MySettings.Debug) return;
+            if (!MySettings.Debug || level < MySettings.LogPrintLevel) return;
             string message = String.Format(format, arg1);
-            Send(source, message, print);
+            Send(logObject, message, print);
         }
-        public static void Write(bool print, object source, string format, object arg1, object arg2)
+        public static void Write(bool print, Level level, object logObject, string format, object arg1, object arg2)
         {
-            if (!MySettings.Debug) return;
+            if (!MySettings.Debug || level < MySettings.LogPrintLevel) return;
             string message = String.Format(format, arg1, arg2);
-            Send(source, message, print);
+            Send(logObject, message, print);
         }
-        public static void Write(bool print, object source, string format, params object[] args)
+        public static void Write(bool print, Level level, object logObject, string format, params object[] args)
         {
-            if (!MySettings.Debug) return;
+            if (!MySettings.Debug || level < MySettings.LogPrintLevel) return;
             // With no arguments the format string is used as it is, so braces in a plain message
             // do not make String.Format throw.
             string message = (args.Length == 0) ? format : String.Format(format, args);
-            Send(source, message, print);
+            Send(logObject, message, print);
         }
 
         #region Private Variables
@@ -64,8 +70,8 @@ namespace SixStarResponse3
         /// </summary>
         private static void PrintText(string text)
         {
-            UI.Notify(text);
-            UI.ShowSubtitle(text);
+            GTA.UI.Notification.Show(text);
+            GTA.UI.Screen.ShowSubtitle(text);
         }
         #endregion
 
@@ -173,6 +179,7 @@ namespace SixStarResponse3
 
         public static bool Debug = true;
         public static bool DebugNatives = true;
+        public static Log.Level LogPrintLevel = Log.Level.DEBUG;
 
         public static float SubHeadingOffset = 0f;
         #endregion
@@ -230,15 +237,7 @@ namespace SixStarResponse3
                 DebugStopwatch = _cfg.getBool("Debug", "DebugStopwatch", false);
                 ZoneName = _cfg.getKey("Debug", "ZoneName", Keys.F7);
                 WantedToggle = _cfg.getKey("Debug", "WantedToggle", Keys.F8);
-                
-                SixStar_AI_Main.PlayerInFrontMin = new Vector3(_cfg.getFloat("Debug", "PlayerRangeMinX", -10f), _cfg.getFloat("Debug", "PlayerRangeMinY", -10f), _cfg.getFloat("Debug", "PlayerRangeMinZ", -10f));
-                SixStar_AI_Main.PlayerInFrontMax = new Vector3(_cfg.getFloat("Debug", "PlayerRangeMaxX", 10f), _cfg.getFloat("Debug", "PlayerRangeMaxY", 1500f), _cfg.getFloat("Debug", "PlayerRangeMaxZ", 10f));
-                string[] jetDive = _cfg.getArray("Debug", "JetDiveDirection", ',', "0,0,-5");
-                // Each value is parsed with the current culture and must hold at least three
-                // comma-separated parts, or this line throws.
-                SixStar_AI_Main.JetDiveDirection = new Vector3(float.Parse(jetDive[0]), float.Parse(jetDive[1]), float.Parse(jetDive[2]));
-                jetDive = _cfg.getArray("Debug", "JetDiveRotation", ',', "0,0,-5");
-                SixStar_AI_Main.JetDiveRotation = new Vector3(float.Parse(jetDive[0]), float.Parse(jetDive[1]), float.Parse(jetDive[2]));
+                Enum.TryParse(_cfg.getString("Debug", "LogPrintLevel", "DEBUG"), true, out LogPrintLevel);
             }
             // Index 0 is no wanted level and always allows zero vehicles; indexes 1 to 6 match the
             // star count.
@@ -249,17 +248,11 @@ namespace SixStarResponse3
             Storage.GlobalMaxVehicles[4] = _cfg.getInt("Settings", "MaxResponse_4Star", 7);
             Storage.GlobalMaxVehicles[5] = _cfg.getInt("Settings", "MaxResponse_5Star", 10);
             Storage.GlobalMaxVehicles[6] = _cfg.getInt("Settings", "MaxResponse_6Star", 15);
-            SixStar_AI_Main.JetEjectHealth = _cfg.getInt("Settings", "JetEjectHealth", 201);
-            SixStarResponse.DoStuckCheck = _cfg.getBool("Settings", "StuckCheck", true);
-            SixStarResponse.SpawnedVehicleSpeed = _cfg.getFloat("Settings", "SpawnedVehicleSpeed", 35f);
-            SixStarResponse.DrivebyWantedLevel = _cfg.getInt("Settings", "DrivebyWantedLevel", 3);
-            SixStarResponse.PreventNearbyDeletion = _cfg.getBool("Settings", "PreventNearbyDeletion", false);
-            SixStarResponse.AmbientWeaponLoadoutsFix = _cfg.getBool("Settings", "AmbientWeaponLoadoutsFix", true);
+            Incident.DriveByWantedLevel = _cfg.getInt("Settings", "DrivebyWantedLevel", 3);
             SixStarResponse.SixStarPedsKilledThreshold = _cfg.getInt("Settings", "SixStarPedsKilledThreshold", 60);
-            SixStarResponse.SpeedAdjustment = _cfg.getFloat("Settings", "SpeedSpawnAdjustment", 2f);
             SixStarResponse.CoolDownInterval = _cfg.getInt("Settings", "ZoneChangeDelay", 7);
             SixStarResponse.ShowBlipHeading = _cfg.getBool("Settings", "ShowBlipHeading", false);
-            IncidentManager.IncidentManagerOn = _cfg.getBool("Settings", "AmbientBackup", true);
+            IncidentManager.Enabled = _cfg.getBool("Settings", "AmbientBackup", true);
             Disable = _cfg.getKey("Settings", "Disable", Keys.F9);
             DisableModifier = _cfg.getString("Settings", "DisableModifier", "Control");
             // The title-cased result is not stored, so DisableModifier keeps the text as read from

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using GTA;
 using GTA.Native;
 using System.Runtime.InteropServices;
-using NativeOverrideControl;
+using static SixStar.NativeOverrides.NativeOverrideControl;
 using SixStar.Objects;
 using static SixStar.Objects.Storage;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using NativeOverrideControl;
+using static SixStar.NativeOverrides.NativeOverrideControl;
 using GTA.Native;
 using GTA;
 using SixStar;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GTA;
 using System.Runtime.InteropServices;
-using NativeOverrideControl;
+using static SixStar.NativeOverrides.NativeOverrideControl;
 using SixStar.Enums;
 using GTA.Native;
 using SixStar.Objects;

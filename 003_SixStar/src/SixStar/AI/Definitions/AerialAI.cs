@@ -6,7 +6,7 @@ using SixStar.Enums;
 using SixStar.Helpers;
 using SixStar.Objects;
 using static SixStar.Extensions;
-using static SixStar.AI.VehicleAI;
+using static SixStar.AI.Definitions.VehicleAI;
 
 namespace SixStar.AI.Definitions
 {

@@ -7,8 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 
 using SixStar.Enums;
-using static SixStar.Input;
-using static SixStar.UI.PauseMenu;
 
 namespace SixStar.AI.Definitions
 {

@@ -5,8 +5,6 @@ using GTA.Native;
 using System.Windows.Forms;
 
 using SixStar.Enums;
-using static SixStar.Input;
-using static SixStar.UI.PauseMenu;
 
 namespace SixStar.AI.Definitions
 {

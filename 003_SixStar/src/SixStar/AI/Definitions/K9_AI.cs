@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
-using FastLinqExtensions = System.Linq.FastLinqExtensions;
 using GTA;
 using GTA.Math;
 using GTA.Native;
 
-using Shared;
 using SixStar.Helpers;
 namespace SixStar.AI.Definitions
 {

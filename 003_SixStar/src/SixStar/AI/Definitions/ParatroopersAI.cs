@@ -9,7 +9,6 @@ using GTA.UI;
 
 using SixStar.Objects;
 using SixStar.Helpers;
-using SixStar.Settings;
 
 namespace SixStar.AI.Definitions
 {

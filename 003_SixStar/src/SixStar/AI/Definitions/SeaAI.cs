@@ -5,7 +5,6 @@ using SixStar.Enums;
 using SixStar.Helpers;
 using SixStar.Objects;
 using static SixStar.Extensions;
-using static SixStar.Settings;
 
 namespace SixStar.AI.Definitions
 {
