@@ -12,6 +12,12 @@ for part in 001_part/LiveryChanger.csproj 002_part/ParkedCarReplacement.csproj; 
 	dotnet build "$part" -nologo -v q
 done
 
+# SixStarResponse's native stand-ins (stubs/native), built with gcc beside SixStarResponse.dll: the Windows INI
+# calls it imports from "kernel32" and its auxiliary game plugin "RDE_Auxiliary.asi"; Mono finds each as lib<name>.so.
+mkdir -p game/scripts
+gcc -O2 -Wall -shared -fPIC -o game/scripts/libkernel32.so stubs/native/kernel32.c
+gcc -O2 -Wall -shared -fPIC -pthread -o game/scripts/libRDE_Auxiliary.asi.so stubs/native/rde_auxiliary.c
+
 # The parts name their folders the Windows way (Scripts\LiveryChanger); on this file system those are
 # other names, so the game folder gets them as links to the real folders.
 ln -sfn scripts game/Scripts
