@@ -22,6 +22,7 @@ gcc -O2 -Wall -shared -fPIC -pthread -o game/scripts/libRDE_Auxiliary.asi.so stu
 # other names, so the game folder gets them as links to the real folders.
 ln -sfn scripts game/Scripts
 ln -sfn scripts/LiveryChanger 'game/Scripts\LiveryChanger'
+ln -sfn scripts/SixStarResponse 'game/scripts\SixStarResponse'
 
 if [ "${1:-}" = "test" ]; then
 	dotnet build tests/Tests.csproj -nologo -v q
