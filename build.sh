@@ -8,7 +8,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 
 dotnet build stubs/ScriptHost/ScriptHost.csproj -nologo -v q -o game
-for part in 001_part/LiveryChanger.csproj 002_part/ParkedCarReplacement.csproj; do
+for part in 001_part/LiveryChanger.csproj 002_part/ParkedCarReplacement.csproj 003_SixStar/SixStarResponse.csproj; do
 	dotnet build "$part" -nologo -v q
 done
 

@@ -47,6 +47,6 @@ public sealed class TestGame : IDisposable
 	public void Dispose()
 	{
 		session?.Dispose();
-		Directory.Delete(Dir, true);
+		Process.Start("rm", $"-rf \"{Dir}\"").WaitForExit();
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using GTA.Math;
 using GTA;
 using GTA.Native;
+using SixStar;
 
 /// <summary>
 /// Static facade over the local player; every member re-reads the game state on each access, so

@@ -273,6 +273,152 @@ public partial class SixStarResponse : Script
             Disabled = true;
         }
 
+        /// <summary>
+        /// The main loop. The disable toggle and its notice are handled first; while disabled
+        /// nothing else runs. Otherwise the wanted level climbs past five as kills reach each
+        /// threshold, then StartCheck does the tick's response work.
+        /// </summary>
+        void OnTick(object sender, EventArgs e)
+        {
+            if (ToggleKeyHasBeenPressed)
+            {
+                ToggleKeyHasBeenPressed = false;
+                if (Disabled)
+                {
+                    // Redoes what OnAbort undid.
+                    Token = Memory.ConnectSSR();
+                    VehicleSetController.Hook();
+                    Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceAutomobile, true);
+                    Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceBoat, true);
+                    Memory.SetDispatchTypeSuppressed(DispatchType.DT_SwatAutomobile, true);
+                    Memory.SetBlipControlEnabled(true);
+                    Disabled = false;
+                }
+                else
+                {
+                    OnAbort(this, EventArgs.Empty);
+                }
+                Log.Write(Log.Level.INFO, ScriptName, Disabled ? "Disabled by the toggle key" : "Enabled by the toggle key");
+                MessageShown = false;
+            }
+
+            // The notice waits until the logo's texture dictionary is streamed in.
+            if (!MessageShown)
+            {
+                RDELogo.Txd.Request();
+                if (RDELogo.Txd.IsLoaded)
+                {
+                    SharedMethods.ShowMessage(Disabled ? "~r~Disabled" : "~g~Enabled", RDELogo.Txd.Name, "SixStarResponse", $"[{MySettings.DisableModifier} + {MySettings.Disable}]");
+                    MessageShown = true;
+                }
+            }
+
+            if (Disabled) return;
+
+            if (MySettings.DebugStopwatch) _sw.Start();
+
+            CheckExtraStars();
+            StartCheck();
+
+            if (MySettings.DebugStopwatch)
+            {
+                _sw.Stop();
+                Log.Write(Log.Level.INFO, "SW-" + ScriptName, $"{_sw.ElapsedMilliseconds}; ms to run this thread");
+                _sw.Reset();
+            }
+        }
+
+        /// <summary>
+        /// The disable key with its modifier toggles the response on the next tick. In debug, the
+        /// zone key shows the response zone and the wanted key gives or clears a wanted level.
+        /// </summary>
+        void OnKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == MySettings.Disable && string.Equals(e.Modifiers.ToString(), MySettings.DisableModifier, StringComparison.OrdinalIgnoreCase))
+            {
+                ToggleKeyHasBeenPressed = true;
+                return;
+            }
+
+            if (Disabled || !MySettings.Debug) return;
+
+            if (e.KeyCode == MySettings.ZoneName)
+            {
+                CurrentZoneName = GetResponseGeography(Me.Position, Me.Ped);
+                Notification.Show($"Zone: {World.GetZoneDisplayName(Me.Position)}~n~Response zone: {CurrentZoneName}~n~Class: {CurrentLocation.Name} {CurrentResponseFlags}");
+            }
+            else if (e.KeyCode == MySettings.WantedToggle)
+            {
+                Me.WantedLevel = Me.IsWanted ? 0 : 1;
+            }
+        }
+
+        /// <summary>
+        /// At five stars and above, each ped of a configured model that the player killed counts
+        /// once toward the next star; when the count reaches that star's kill threshold the star
+        /// is given. The game holds only five stars, so the highest extra level reached is kept
+        /// in ForceWantedLevel and put back while the game shows five, until the stars are lost.
+        /// </summary>
+        void CheckExtraStars()
+        {
+            if (!Me.IsWanted)
+            {
+                ForceWantedLevel = 0;
+                SixStars = SevenStars = EightStars = NineStars = TenStars = false;
+                return;
+            }
+
+            int wantedLevel = Me.WantedLevel;
+            if (ForceWantedLevel > wantedLevel && Me.NativeWantedLevel == 5)
+            {
+                Me.WantedLevel = ForceWantedLevel;
+                wantedLevel = Me.WantedLevel;
+            }
+
+            if (wantedLevel < 5 || wantedLevel >= MaxWantedLevelCanBeSet) return;
+
+            switch (wantedLevel)
+            {
+                case 5:
+                    if (!(SixStars = CountKills(EntityMonitor.SixStarKilledPeds, ref SixStarPedsKilled, SixStarPedsKilledThreshold))) return;
+                    break;
+                case 6:
+                    if (!(SevenStars = CountKills(EntityMonitor.SevenStarKilledPeds, ref SevenStarPedsKilled, SevenStarPedsKilledThreshold))) return;
+                    break;
+                case 7:
+                    if (!(EightStars = CountKills(EntityMonitor.EightStarKilledPeds, ref EightStarPedsKilled, EightStarPedsKilledThreshold))) return;
+                    break;
+                case 8:
+                    if (!(NineStars = CountKills(EntityMonitor.NineStarKilledPeds, ref NineStarPedsKilled, NineStarPedsKilledThreshold))) return;
+                    break;
+                default:
+                    if (!(TenStars = CountKills(EntityMonitor.TenStarKilledPeds, ref TenStarPedsKilled, TenStarPedsKilledThreshold))) return;
+                    break;
+            }
+
+            ForceWantedLevel = wantedLevel + 1;
+            Me.WantedLevel = ForceWantedLevel;
+            Log.Write(true, Log.Level.INFO, ScriptName, $"Wanted level raised to {ForceWantedLevel} stars, score {Memory.GetPlayerWantedScore()}");
+        }
+
+        /// <summary>
+        /// Adds each dead ped of a configured model killed by the player to the set, counting it
+        /// once, and tells whether the count has reached the threshold.
+        /// </summary>
+        static bool CountKills(HashSet<Ped> killedPeds, ref int pedsKilled, int threshold)
+        {
+            foreach (Ped ped in World.GetAllPeds(Storage.PedSpawnInfoModelDictionary.Keys.ToArray()))
+            {
+                if (ped.IsDead && ped.Killer == Me.Ped && killedPeds.Add(ped))
+                {
+                    pedsKilled++;
+                    Log.Write(Log.Level.DEBUG, ScriptName, $"Peds killed: {pedsKilled} Threshold: {threshold}");
+                }
+            }
+
+            return pedsKilled >= threshold;
+        }
+
         
         /// <summary>
         /// Forces JIT of every method and constructor in this assembly and its non-GAC references
@@ -1221,14 +1367,14 @@ public partial class SixStarResponse : Script
         }
 
         /// <summary>
-        /// LightDisableRagdoll blocks only taser ragdoll. Any other type also blocks bullet ragdoll
+        /// Light blocks only taser ragdoll. Any other type also blocks bullet ragdoll
         /// and makes the ped melee-proof. The steps after the switch apply to every type.
         /// </summary>
         public static void MakeJuggernaut(Ped jugPed, JuggernautType jugType)
         {
             switch (jugType)
             {
-                case JuggernautType.LightDisableRagdoll: // Disable Ragdoll / Additional logic for Tased Ped
+                case JuggernautType.Light: // Disable Ragdoll / Additional logic for Tased Ped
                     Log.Write(Log.Level.VERBOSE, "JugCheck", "LightDisableRagdoll - Disables ragdoll upon being tased");
                     jugPed.SetRagdollBlockingFlags(RagdollBlockingFlags.ElectrocutionRagdollImpulse);
                     break;

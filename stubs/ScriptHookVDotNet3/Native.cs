@@ -14,9 +14,17 @@ public interface INativeValue
 public class InputArgument
 {
 	internal readonly object Value;
+	/// <summary>The argument as the game takes it: an integer, a handle, or a float's bits. The host keeps it in
+	/// this non-public field, which parts read by reflection; a string or vector has no such value here.</summary>
+	readonly ulong _data;
 
-	public InputArgument(object value) { Value = value; }
-	public InputArgument(ulong value) { Value = value; }
+	public InputArgument(object value)
+	{
+		Value = value;
+		_data = value is float f ? BitConverter.ToUInt32(BitConverter.GetBytes(f), 0)
+			: value is string || value is Vector3 ? 0UL : unchecked((ulong)Long);
+	}
+	public InputArgument(ulong value) : this((object)value) { }
 
 	internal long Long
 	{

@@ -36,6 +36,12 @@ public abstract class Script
 	public string Filename => GetType().Assembly.Location;
 	public string BaseDirectory => System.IO.Path.GetDirectoryName(Filename);
 	public bool IsRunning => Running;
+	public bool IsPaused => Paused;
+	internal bool Paused;
+
+	/// <summary>A paused script gets no Tick until it is resumed.</summary>
+	public void Pause() => Paused = true;
+	public void Resume() => Paused = false;
 
 	public void Abort()
 	{
@@ -94,13 +100,15 @@ public static class ScriptDomain
 		}
 	}
 
-	/// <summary>Moves the clock on by one frame and ticks each running script whose Interval has passed.</summary>
+	/// <summary>Moves the clock and the world on by one frame and ticks each running, unpaused script whose
+	/// Interval has passed.</summary>
 	public static void RunFrame()
 	{
 		Sim.GameTime += Sim.FrameTime;
+		Sim.Step(Sim.FrameTime);
 		foreach (var script in Running.ToList())
 		{
-			if ((long)Sim.GameTime - script.LastTick < script.Interval) continue;
+			if (script.Paused || (long)Sim.GameTime - script.LastTick < script.Interval) continue;
 			script.LastTick = Sim.GameTime;
 			try { script.RaiseTick(); }
 			catch (Exception ex)

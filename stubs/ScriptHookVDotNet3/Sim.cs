@@ -48,8 +48,24 @@ public sealed class Thing
 	public string Task = "";
 	public int TaskTarget;
 	public Vector3 TaskPosition;
+	public uint TaskHash;
+	public int TaskMission;
+	public int SequenceProgress = -1;
+	public readonly HashSet<int> ConfigFlags = new HashSet<int>();
+	public readonly HashSet<int> ResetFlags = new HashSet<int>();
+	public readonly Dictionary<int, bool> CombatAttributes = new Dictionary<int, bool>();
+	public int PedGroup;
+	public int Killer; // the entity that killed the ped; 0 when nobody is known
 
+	// all entities
 	public int Blip;
+	public int AttachedTo;
+	public Vector3 Rotation;
+	/// <summary>Plain settings a part sets and reads back (flags, ranges, proofs ...), by property name.</summary>
+	public readonly Dictionary<string, object> Settings = new Dictionary<string, object>();
+	/// <summary>The entity's blank memory block (GameMemory.cs), made on first use.</summary>
+	public IntPtr MemoryBlock;
+	public readonly HashSet<int> OpenDoors = new HashSet<int>();
 
 	public bool IsDead => Health <= 0;
 	public ModelInfo Model => Sim.GetModel(ModelHash);
@@ -73,10 +89,34 @@ public sealed class ModelInfo
 
 	public bool IsVehicle => Kind == ThingKind.Vehicle;
 	public bool IsPed => Kind == ThingKind.Ped;
-	public bool IsHelicopter => IsVehicle && Class == VehicleClass.Helicopters;
-	public bool IsPlane => IsVehicle && Class == VehicleClass.Planes;
-	public bool IsBoat => IsVehicle && Class == VehicleClass.Boats;
+	public bool IsHelicopter => VehicleType == VehicleType.Helicopter;
+	public bool IsPlane => VehicleType == VehicleType.Plane;
+	public bool IsBoat => VehicleType == VehicleType.Boat;
+	public bool IsSubmarine => VehicleType == VehicleType.Submarine;
 	public bool IsBike => IsVehicle && (Class == VehicleClass.Motorcycles || Class == VehicleClass.Cycles);
+	public bool IsTank;
+	public bool IsAnimal;
+	public VehicleType? TypeOverride;
+
+	/// <summary>The kind of vehicle, from its class unless the catalogue names it.</summary>
+	public VehicleType VehicleType
+	{
+		get
+		{
+			if (!IsVehicle) return VehicleType.None;
+			if (TypeOverride.HasValue) return TypeOverride.Value;
+			switch (Class)
+			{
+				case VehicleClass.Helicopters: return VehicleType.Helicopter;
+				case VehicleClass.Planes: return VehicleType.Plane;
+				case VehicleClass.Boats: return VehicleType.Boat;
+				case VehicleClass.Motorcycles: return VehicleType.Motorcycle;
+				case VehicleClass.Cycles: return VehicleType.Bicycle;
+				case VehicleClass.Trains: return VehicleType.Train;
+				default: return VehicleType.Automobile;
+			}
+		}
+	}
 }
 
 /// <summary>A named zone of the map: a box with the zone code and its broad map area.</summary>
@@ -104,6 +144,9 @@ public sealed class BlipThing
 	public int Display = 2;
 	public int Priority;
 	public float Rotation;
+	public int Category = 1;
+	public bool HiddenOnLegend;
+	public bool ShortRange;
 }
 
 /// <summary>The world: entities, the player, zones, water, the clock, and everything the game shows.</summary>
@@ -127,6 +170,22 @@ public static class Sim
 	public static int WantedLevel;
 	public static int MaxWantedLevel = 5;
 	public static Vector3 WantedCentre;
+	/// <summary>A wanted level set but not yet applied (Wanted.SetWantedLevel, then ApplyWantedLevelChangeNow).</summary>
+	public static int PendingWantedLevel;
+	public static int FakeWantedLevel;
+	/// <summary>Grayed-out stars: the police have lost sight of the player and search.</summary>
+	public static bool WantedGrayedOut;
+	public static Vector3 LastSpottedByPolice;
+	public static int TimeLastSpotted;
+	public static bool DispatchesCops = true;
+	public static Weather Weather = Weather.ExtraSunny;
+	/// <summary>The player's blank memory block (GameMemory.cs), made on first use.</summary>
+	public static IntPtr PlayerMemoryBlock;
+	/// <summary>Relationship group names by hash, and the relationships between groups.</summary>
+	public static readonly Dictionary<int, string> RelationshipGroups = new Dictionary<int, string>();
+	public static readonly Dictionary<(int, int), int> Relationships = new Dictionary<(int, int), int>();
+	/// <summary>The leader of each ped group by the group's handle.</summary>
+	public static readonly Dictionary<int, int> GroupLeaders = new Dictionary<int, int>();
 	public static int NextHandle = 1;
 	public static int NextBlip = 1;
 
@@ -147,6 +206,18 @@ public static class Sim
 		Subtitles.Clear();
 		GameTime = 0;
 		WantedLevel = 0;
+		PendingWantedLevel = 0;
+		FakeWantedLevel = 0;
+		WantedGrayedOut = false;
+		LastSpottedByPolice = Vector3.Zero;
+		TimeLastSpotted = 0;
+		DispatchesCops = true;
+		Weather = Weather.ExtraSunny;
+		PlayerMemoryBlock = IntPtr.Zero;
+		RelationshipGroups.Clear();
+		Relationships.Clear();
+		GroupLeaders.Clear();
+		Streamed.Reset();
 		NextHandle = 1;
 		NextBlip = 1;
 		foreach (var line in ModelCatalogue.Split('\n'))
@@ -158,25 +229,37 @@ public static class Sim
 		Things[PlayerPed].IsPersistent = true;
 	}
 
-	/// <summary>Models the plain world knows. A line is: name kind [class] [seats=N] [liveries=N].</summary>
+	/// <summary>Models the plain world knows. A line is: name kind [class] [seats=N] [liveries=N] [height=N]
+	/// [type=VehicleType] [tank] [animal].</summary>
 	const string ModelCatalogue = @"
 player_zero ped
 s_m_y_cop_01 ped
 s_f_y_cop_01 ped
 s_m_y_sheriff_01 ped
+s_f_y_sheriff_01 ped
 s_m_y_hwaycop_01 ped
 s_m_y_swat_01 ped
+s_m_y_ranger_01 ped
 s_m_y_marine_01 ped
+s_m_y_marine_03 ped
+s_m_y_blackops_01 ped
 s_m_y_pilot_01 ped
 s_m_m_pilot_02 ped
 s_m_y_uscg_01 ped
-a_c_shepherd ped
+s_m_m_paramedic_01 ped
+s_m_y_fireman_01 ped
+s_m_y_grip_01 ped
+csb_reporter ped
+a_c_shepherd ped animal
+a_c_rottweiler ped animal
 a_m_y_business_01 ped
 g_m_y_ballasout_01 ped
 police vehicle Emergency seats=4 liveries=0
 police2 vehicle Emergency seats=4 liveries=0
 police3 vehicle Emergency seats=4 liveries=0
 police4 vehicle Emergency seats=4 liveries=0
+policeold1 vehicle Emergency seats=4 liveries=0
+policeold2 vehicle Emergency seats=4 liveries=0
 policet vehicle Emergency seats=8 liveries=0
 policeb vehicle Motorcycles seats=1 liveries=0
 sheriff vehicle Emergency seats=4 liveries=0
@@ -184,30 +267,45 @@ sheriff2 vehicle Emergency seats=4 liveries=0
 fbi vehicle Emergency seats=4 liveries=0
 fbi2 vehicle Emergency seats=4 liveries=0
 riot vehicle Emergency seats=8 liveries=0
+riot2 vehicle Emergency seats=8 liveries=0
 pranger vehicle Emergency seats=4 liveries=0
+rumpo vehicle Vans seats=4 liveries=0
 polmav vehicle Helicopters seats=4 liveries=2
-annihilator vehicle Helicopters seats=4 liveries=0
+annihilator vehicle Helicopters seats=8 liveries=0
 buzzard vehicle Helicopters seats=4 liveries=0
 buzzard2 vehicle Helicopters seats=4 liveries=0
 valkyrie vehicle Helicopters seats=4 liveries=0
 frogger vehicle Helicopters seats=4 liveries=0
+maverick vehicle Helicopters seats=4 liveries=0
 savage vehicle Helicopters seats=4 liveries=0
+hunter vehicle Helicopters seats=2 liveries=0
+akula vehicle Helicopters seats=4 liveries=0
 lazer vehicle Planes seats=1 liveries=0
 hydra vehicle Planes seats=1 liveries=0
 titan vehicle Planes seats=12 liveries=0
-rhino vehicle Military seats=1 liveries=0
+cuban800 vehicle Planes seats=2 liveries=0
+rhino vehicle Military seats=1 liveries=0 tank
+khanjali vehicle Military seats=4 liveries=0 tank
 apc vehicle Military seats=4 liveries=0
 barracks vehicle Military seats=10 liveries=0
 crusader vehicle Military seats=4 liveries=0
+insurgent vehicle OffRoad seats=6 liveries=0
 predator vehicle Boats seats=4 liveries=0
 dinghy vehicle Boats seats=4 liveries=0
-submersible vehicle Boats seats=1 liveries=0
+submersible vehicle Boats seats=1 liveries=0 type=Submarine
+submersible2 vehicle Boats seats=1 liveries=0 type=Submarine
+kosatka vehicle Boats seats=4 liveries=0 type=Submarine
 adder vehicle Super seats=2 liveries=0
 blista vehicle Compacts seats=4 liveries=0
 asea vehicle Sedans seats=4 liveries=0
+prop_roadcone01a prop
 prop_roadcone02a prop
-p_ld_stinger_s prop
 prop_barrier_work05 prop
+prop_barrier_work06a prop
+p_ld_stinger_s prop
+prop_v_cam_01 prop
+p_ing_microphonel_01 prop
+w_pi_flaregun_shell prop
 ";
 
 	public static ModelInfo DefineModel(string name, string kind, params string[] options)
@@ -216,7 +314,10 @@ prop_barrier_work05 prop
 		foreach (var o in options)
 		{
 			var kv = o.Split('=');
-			if (kv.Length == 1) info.Class = (VehicleClass)Enum.Parse(typeof(VehicleClass), o, true);
+			if (o == "tank") info.IsTank = true;
+			else if (o == "animal") info.IsAnimal = true;
+			else if (kv.Length == 1) info.Class = (VehicleClass)Enum.Parse(typeof(VehicleClass), o, true);
+			else if (kv[0] == "type") info.TypeOverride = (VehicleType)Enum.Parse(typeof(VehicleType), kv[1], true);
 			else if (kv[0] == "seats") info.Seats = int.Parse(kv[1]);
 			else if (kv[0] == "liveries") info.Liveries = int.Parse(kv[1]);
 			else if (kv[0] == "height") info.Height = float.Parse(kv[1], System.Globalization.CultureInfo.InvariantCulture);
@@ -227,11 +328,11 @@ prop_barrier_work05 prop
 
 	public static ModelInfo GetModel(int hash) => Models.TryGetValue(hash, out var m) ? m : null;
 
-	/// <summary>The game's one-at-a-time hash of a lower-cased name.</summary>
+	/// <summary>The game's one-at-a-time hash of a lower-cased name (no name hashes to 0).</summary>
 	public static int Joaat(string text)
 	{
 		uint hash = 0;
-		foreach (var c in text.ToLowerInvariant())
+		foreach (var c in (text ?? "").ToLowerInvariant())
 		{
 			hash += c;
 			hash += hash << 10;
@@ -322,6 +423,95 @@ prop_barrier_work05 prop
 		Print($"blip {handle} removed");
 	}
 
+	/// <summary>Records a ped's task and prints it when it changes; an empty task clears it.</summary>
+	public static void SetTask(int handle, string task, int target, Vector3 position, ScriptTaskNameHash hash, VehicleMissionType mission = VehicleMissionType.None)
+	{
+		var t = Get(handle);
+		if (t == null) return;
+		var changed = t.Task != task || t.TaskTarget != target;
+		t.Task = task;
+		t.TaskTarget = target;
+		t.TaskPosition = position;
+		t.TaskHash = (uint)hash;
+		t.TaskMission = (int)mission;
+		if (changed) Print(task == "" ? $"ped #{handle} task cleared" : $"ped #{handle} task {task}" + (target != 0 ? $" #{target}" : $" at ({position.X:0.#}, {position.Y:0.#}, {position.Z:0.#})"));
+	}
+
+	/// <summary>What a ped is by its model.</summary>
+	public static PedType PedTypeOf(ModelInfo model)
+	{
+		var name = model?.Name ?? "";
+		if (name == "player_zero") return PedType.Player0;
+		if (model != null && model.IsAnimal) return PedType.Animal;
+		if (name.Contains("swat")) return PedType.Swat;
+		if (name.Contains("marine") || name.Contains("blackops")) return PedType.Army;
+		if (name.Contains("cop") || name.Contains("sheriff") || name.Contains("ranger") || name.Contains("uscg")) return PedType.Cop;
+		if (name.Contains("paramedic")) return PedType.Medic;
+		if (name.Contains("fireman")) return PedType.Fire;
+		return name.StartsWith("s_f_") || name.StartsWith("a_f_") ? PedType.CivFemale : PedType.CivMale;
+	}
+
+	/// <summary>The relationship a group has towards another; members of one group like each other.</summary>
+	public static Relationship GetRelationship(int group, int target)
+	{
+		if (Relationships.TryGetValue((group, target), out var r)) return (Relationship)r;
+		return group == target ? Relationship.Like : Relationship.Neutral;
+	}
+
+	public static void SetRelationship(int group, int target, Relationship relationship)
+	{
+		if (Relationships.TryGetValue((group, target), out var old) && old == (int)relationship) return;
+		Relationships[(group, target)] = (int)relationship;
+		Print($"relationship {GroupName(group)} -> {GroupName(target)}: {relationship}");
+	}
+
+	public static string GroupName(int hash) =>
+		RelationshipGroups.TryGetValue(hash, out var name) ? name : Enum.IsDefined(typeof(RelationshipGroupHash), unchecked((uint)hash)) ? ((RelationshipGroupHash)unchecked((uint)hash)).ToString() : $"0x{hash:X8}";
+
+	/// <summary>Gives a ped a weapon with ammo, or adds the ammo to one it has; equips it if asked.</summary>
+	public static void GiveWeapon(int ped, uint weapon, int ammo, bool equip)
+	{
+		var t = Get(ped);
+		if (t == null) return;
+		var had = t.Weapons.TryGetValue(weapon, out var old);
+		t.Weapons[weapon] = old + System.Math.Max(ammo, 0);
+		if (equip) t.CurrentWeapon = weapon;
+		if (!had) Print($"ped #{ped} given weapon {WeaponName(weapon)}");
+	}
+
+	public static string WeaponName(uint weapon) => Enum.IsDefined(typeof(WeaponHash), weapon) ? ((WeaponHash)weapon).ToString() : $"0x{weapon:X8}";
+
+	/// <summary>Applies a wanted level and prints the change.</summary>
+	public static void SetWanted(int level)
+	{
+		if (level < 0) level = 0;
+		PendingWantedLevel = level;
+		if (WantedLevel == level) return;
+		if (WantedLevel == 0)
+		{
+			// A player who becomes wanted is seen where they are.
+			LastSpottedByPolice = Get(PlayerPed)?.Position ?? Vector3.Zero;
+			TimeLastSpotted = GameTime;
+		}
+		WantedLevel = level;
+		if (level == 0) WantedGrayedOut = false;
+		Print($"wanted level {level}");
+	}
+
+	/// <summary>Moves the world on by one frame: vehicles and peds on foot go by their velocity.</summary>
+	public static void Step(int frameMs)
+	{
+		var seconds = frameMs / 1000f;
+		foreach (var t in Things.Values)
+		{
+			if (t.VehicleHandle != 0 || t.Velocity == Vector3.Zero || t.IsDead) continue;
+			t.Position += t.Velocity * seconds;
+			// Occupants ride along.
+			foreach (var occupant in t.Seats.Values)
+				if (Things.TryGetValue(occupant, out var o)) o.Position = t.Position;
+		}
+	}
+
 	public static void Notify(string text)
 	{
 		Notifications.Add(text);
@@ -357,7 +547,8 @@ prop_barrier_work05 prop
 			var parts = comps.Concat(props).ToList();
 			if (parts.Count > 0) text += " " + string.Join(" ", parts);
 			if (t.VehicleHandle != 0) text += $" in #{t.VehicleHandle} seat {t.Seat}";
-			if (t.Weapons.Count > 0) text += " weapons " + string.Join(",", t.Weapons.Keys.Select(w => $"0x{w:X8}"));
+			if (t.Weapons.Count > 0) text += " weapons " + string.Join(",", t.Weapons.Keys.Select(WeaponName));
+			if (t.Task != "") text += $" task {t.Task}" + (t.TaskTarget != 0 ? $" #{t.TaskTarget}" : "");
 		}
 		if (t.IsPersistent) text += " persistent";
 		if (t.IsDead) text += " dead";
@@ -370,6 +561,8 @@ prop_barrier_work05 prop
 		var player = Get(PlayerPed);
 		yield return $"time {GameTime} player #{PlayerPed} at ({player.Position.X:0.#}, {player.Position.Y:0.#}, {player.Position.Z:0.#}) wanted {WantedLevel} zone {ZoneName(player.Position)} area {MapArea(player.Position)}";
 		foreach (var t in Things.Values) yield return Describe(t);
-		foreach (var b in Blips.Values) yield return $"blip {b.Handle} sprite {b.Sprite} color {b.Color} scale {b.Scale} name '{b.Name}'" + (b.Entity != 0 ? $" on #{b.Entity}" : $" at {b.Position}");
+		foreach (var b in Blips.Values)
+			yield return $"blip {b.Handle} sprite {(BlipSprite)b.Sprite} color {(BlipColor)b.Color} scale {b.Scale} name '{b.Name}'" + (b.Flashing ? " flashing" : "")
+				+ (b.Entity != 0 ? $" on #{b.Entity}" : $" at {b.Position}");
 	}
 }

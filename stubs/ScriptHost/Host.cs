@@ -23,7 +23,7 @@ public sealed class Host : MarshalByRefObject
   speed #ENTITY SPEED           set an entity's speed along its heading, in m/s
   vehicle MODEL X Y Z [HEADING] [persistent] [livery=N] [lock=N]
   ped MODEL X Y Z [HEADING] [persistent] [in=#VEHICLE[:SEAT]] [cN=DRAWABLE/TEXTURE] [pN=DRAWABLE/TEXTURE]
-  kill #ENTITY                  set an entity's health to 0
+  kill #ENTITY [by #KILLER]     set an entity's health to 0; the player is the killer unless another is named
   delete #ENTITY                remove an entity from the world
   model NAME KIND [CLASS] [seats=N] [liveries=N]   teach the world a model
   zone NAME AREA [X1 Y1 X2 Y2]  zone code and map area (City/Countryside/None); without a box, the default
@@ -116,7 +116,9 @@ public sealed class Host : MarshalByRefObject
 				Spawn(a);
 				break;
 			case "kill":
-				Sim.Get(Handle(a[1])).Health = 0;
+				var victim = Sim.Get(Handle(a[1]));
+				victim.Health = 0;
+				victim.Killer = a.Length > 3 && a[2] == "by" ? Handle(a[3]) : Sim.PlayerPed;
 				break;
 			case "delete":
 				Sim.Delete(Handle(a[1]));

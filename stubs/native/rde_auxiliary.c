@@ -102,9 +102,12 @@ int32_t IsDispatchTypeSuppressed(int32_t type)
 	return v;
 }
 
+/* Whether the game's own dispatch service of this type is switched on (game scripts switch services off, e.g.
+   in missions); suppression by the mod is a separate list. The plain game never switches a service off. */
 int32_t IsDispatchTypeEnabled(int32_t type)
 {
-	return !IsDispatchTypeSuppressed(type);
+	(void)type;
+	return 1;
 }
 
 /* Blips */

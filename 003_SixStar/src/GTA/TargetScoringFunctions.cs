@@ -6,6 +6,12 @@ using static SixStar.Memory;
 
 namespace GTA;
 
+/// <summary>
+/// The game's target scoring function: the targetting ped and the target entity, both by address,
+/// give the target's score.
+/// </summary>
+public delegate float TargetScoringFunc(IntPtr targettingPed, IntPtr targetEntity);
+
 public class PedIntelligence
 {
 	private readonly IntPtr Address;
@@ -145,7 +151,11 @@ public class PedTargetting
 	/// <summary>
 	/// Bit 0 of the byte at offset 162 carries the active state.
 	/// </summary>
-	public unsafe bool IsActive => (*(byte*)(void*)(Address + 162)).GetBit(0);
+	public unsafe bool IsActive
+	{
+		get => (*(byte*)(void*)(Address + 162)).GetBit(0);
+		set => (*(byte*)(void*)(Address + 162)).SetBit(0, value);
+	}
 
 	public SingleTargetInfo BestTarget => GetTargetAtIndex(BestTargetIndex);
 

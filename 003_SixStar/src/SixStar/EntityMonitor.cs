@@ -233,7 +233,7 @@ namespace SixStar
 
                     if (psinfo.BlipInfo != null)
                     {
-                        BlipManager.TrackPedBlip(ped, psinfo.BlipInfo, k9: psinfo.K9);
+                        BlipManager.TrackPedBlip(ped, psinfo.BlipInfo, allowBlipNonLawPeds: psinfo.K9);
                     }
                 }
             }

@@ -59,9 +59,11 @@ namespace SixStar
 
         public enum SpawnType
         {
+            None,
             Standard,
             PoliceHelicopter,
-            SwatHelicopter
+            SwatHelicopter,
+            AuxSwatHelicopter
         }
 
         public List<LocationVehicleGroup> LVGList = null;

@@ -858,9 +858,9 @@ namespace SixStar
                             if(bool.TryParse(vehicle.Element("RandomLivery")?.Value, out bool ranlive))
                             {
                                 // A parsed true gives NeverRandomize and a parsed false gives
-                                // DefaultRandomizeEntireFleet. A missing or invalid value leaves
-                                // the constructor's mode.
-                                info.RandomLivery = ranlive ? VehicleInfo.LiveryMode.NeverRandomize : VehicleInfo.LiveryMode.DefaultRandomizeEntireFleet;
+                                // AlwaysRandomize. A missing or invalid value leaves the
+                                // constructor's mode.
+                                info.RandomLivery = ranlive ? VehicleInfo.LiveryMode.NeverRandomize : VehicleInfo.LiveryMode.AlwaysRandomize;
                             }
                             if(bool.TryParse(vehicle.Element("RandomColorVariation")?.Value, out bool ranColorVar))
                             {

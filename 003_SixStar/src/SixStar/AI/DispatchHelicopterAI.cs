@@ -49,8 +49,8 @@ namespace SixStar.AI
             HasSearchLight = vehicle?.HasSearchLight() ?? false;
             // Any spawn type other than SwatHelicopter is treated as a police helicopter.
             Type = Spawned.IncidentSpawnType == Incident.SpawnType.SwatHelicopter
-                ? DispatchType.SwatHelicopter
-                : DispatchType.PoliceHelicopter;
+                ? DispatchType.DT_SwatHelicopter
+                : DispatchType.DT_PoliceHelicopter;
             // This dispatch type is suppressed for as long as this AI exists, and nothing shown
             // here lifts the suppression again.
             Memory.SetDispatchTypeSuppressed(Type, true);

@@ -89,7 +89,7 @@ namespace SixStar.Helpers
             return deltaAngle < angle;
         }
 
-        public static Vector3 RandomPointInsideCircle(Vector3 center, float radius)
+        public static Vector3 RandomPointInsideCircle(this Vector3 center, float radius)
         {
             // Taking the square root of the random value spreads points evenly over the disc's
             // area; without it, points would cluster near the centre. Z stays at center.Z.

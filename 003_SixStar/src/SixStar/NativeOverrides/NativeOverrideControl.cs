@@ -318,7 +318,7 @@ namespace SixStar.NativeOverrides
                 }
             }
 
-            protected static void ApplyPedSpawnInfo(Ped ped, Objects.PedSpawnInfo pinfo)
+            protected internal static void ApplyPedSpawnInfo(Ped ped, Objects.PedSpawnInfo pinfo)
             {
                 foreach (KeyValuePair<PedComponentType, Objects.PedComponentInfo> c in pinfo.PedComponents)
                 {
@@ -400,7 +400,7 @@ namespace SixStar.NativeOverrides
                 DirectInvokeNative(Hash.CLEAR_PED_PROP, ped, anchor);
             }
 
-            private static void ApplyPedComponentInfo(Ped ped, PedComponentType type, Objects.PedComponentInfo info)
+            internal static void ApplyPedComponentInfo(Ped ped, PedComponentType type, Objects.PedComponentInfo info)
             {
                 int texture = info.Texture;
                 // A negative texture means pick one at random; for example 4 available textures
@@ -412,7 +412,7 @@ namespace SixStar.NativeOverrides
                 DirectInvokeNative(Hash.SET_PED_COMPONENT_VARIATION, ped, type, info.Drawable, texture);
             }
 
-            private static void ApplyPedPropInfo(Ped ped, PedPropAnchorPoint anchor, Objects.PedPropInfo info)
+            internal static void ApplyPedPropInfo(Ped ped, PedPropAnchorPoint anchor, Objects.PedPropInfo info)
             {
                 // With RemoveIf set and a negative drawable the entry is a conditional removal:
                 // the prop is cleared only when the named component's drawable equals the stored

@@ -1,4 +1,5 @@
 namespace SixStar.Objects {
+	using System.Collections.Generic;
 	using GTA;
 
 	/// <summary>

@@ -88,6 +88,25 @@ namespace SixStar.Objects
         }
 
         /// <summary>
+        /// Deletes the vehicle and crew at once and marks this item deleted. Only an item the
+        /// monitor holds goes through DeleteQueue.MoveToDeleteQueue, which takes the monitor's
+        /// entry for the Guid off its lists: for any other item that entry may be a live spawn
+        /// with the same Guid.
+        /// </summary>
+        public void DeleteImmediately()
+        {
+            if (EntityMonitor.SpawnedVehicles.TryGetValue(Guid, out Spawned registered) && ReferenceEquals(registered, this))
+            {
+                DeleteQueue.MoveToDeleteQueue(this, true);
+                return;
+            }
+
+            RemoveEntities();
+            Delete = true;
+            DeleteNow = true;
+        }
+
+        /// <summary>
         /// Hands the entities back to ambient population instead of deleting them.
         /// </summary>
         public void ReleaseEntities()

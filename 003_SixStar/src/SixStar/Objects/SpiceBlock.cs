@@ -1,5 +1,6 @@
 namespace SixStar.Objects {
 	using SixStar.Enums;
+	using System.Collections.Generic;
 
 	/// <summary>
 	/// A struct of options; bools default to false and Chance to 0.0 when unset.

@@ -687,6 +687,17 @@ namespace SixStar.AI.Definitions
 			return true;
 		}
 
+		private bool ShouldTauntOnFoot(Ped pTarget)
+		{
+			if (!pTarget.IsHealthy())
+				return false;
+
+			// A target in a vehicle is taunted from further away, since the dog stays outside the
+			// car's body.
+			float fTauntRange = pTarget.IsInVehicle() ? TauntRangeVehicle : TauntRange;
+			return Dog.Position.DistanceTo(pTarget.Position) <= fTauntRange;
+		}
+
 		private bool ShouldTurnToTarget(Ped pTarget)
 		{
 			// There are two thresholds: turning starts beyond 45 degrees and only stops within 2
@@ -1888,7 +1899,7 @@ namespace SixStar.AI.Definitions
 			}
 
 			if (MySettings.Debug)
-				Misc.DrawMarker(MarkerType.ChevronUpx1, vSafePosition, Vector3.Zero, new Vector3(1f), Color.Red);
+				World.DrawMarker(MarkerType.ChevronUpx1, vSafePosition, Vector3.Zero, Vector3.Zero, new Vector3(1f), Color.Red);
 
 			Dog.BlockPermanentEvents = false;
 			Dog.Task.FollowNavMeshTo(vSafePosition, PedMoveBlendRatio.Sprint, -1, 2.5f, FollowNavMeshFlags.Unk1, 40000f);
@@ -1901,6 +1912,37 @@ namespace SixStar.AI.Definitions
 			TimeCanPerformNextSearch = RandomNumber.Get(MinSniffingTime * 1000, MaxSniffingTime * 1000);
 
 			Log.Write(true, Log.Level.DEBUG, $"K-9 AI [{Dog.Handle}]", $"Searching last player's location");
+		}
+
+		private void SearchLastSeenPosition_OnUpdate()
+		{
+			Task nextState = ChooseNextState();
+			if (State != nextState)
+			{
+				State = nextState;
+				return;
+			}
+
+			NavMeshRouteResult eRouteResult = Dog.GetNavMeshRouteResult();
+			int iCurrentTime = Environment.TickCount;
+			if (eRouteResult == NavMeshRouteResult.RouteFound)
+				TimeSinceLastGoodRouteWasFound = iCurrentTime;
+
+			// The navmesh task is gone once the dog has reached the spot, so it sniffs around. The
+			// task needs a moment to start, so the first second in the state is not judged.
+			if (eRouteResult == NavMeshRouteResult.TaskNotFound && GameTimeInState > 1000)
+			{
+				State = Task.SearchAnimation;
+				return;
+			}
+
+			// With no route to the last seen position for 3 s the dog searches the area instead;
+			// the failure is counted, which widens the area search.
+			if (iCurrentTime - TimeSinceLastGoodRouteWasFound > 3000)
+			{
+				TicksSearchRestartForBadRoute++;
+				State = Task.SearchArea;
+			}
 		}
 
 		private void SearchLastSeenPosition_OnExit()
@@ -1938,7 +1980,7 @@ namespace SixStar.AI.Definitions
 				fSearchRadius = 1f;
 
 			if (MySettings.Debug)
-				Misc.DrawMarker(MarkerType.VerticalCylinder, vMiddleGround, Vector3.Zero, new Vector3(fSearchRadius, fSearchRadius, 2f), Color.Yellow);
+				World.DrawMarker(MarkerType.VerticalCylinder, vMiddleGround, Vector3.Zero, Vector3.Zero, new Vector3(fSearchRadius, fSearchRadius, 2f), Color.Yellow);
 
 			// Attemp to find and travel to search area manually
 			bool bUseSpawnAreaCandidate = TicksSearchRestartForBadRoute >= 2;
@@ -1987,7 +2029,7 @@ namespace SixStar.AI.Definitions
 			}
 
 			if (MySettings.Debug)
-				Misc.DrawMarker(MarkerType.ChevronUpx1, vSafeCoord, Vector3.Zero, new Vector3(1f), Color.Red);
+				World.DrawMarker(MarkerType.ChevronUpx1, vSafeCoord, Vector3.Zero, Vector3.Zero, new Vector3(1f), Color.Red);
 
 			Dog.BlockPermanentEvents = false;
 			// A close search needs a 0.25 m arrival radius so the dog ends up right on the
@@ -2000,6 +2042,41 @@ namespace SixStar.AI.Definitions
 			TimeCanPerformNextSearch = RandomNumber.Get(MinSniffingTime * 1000, MaxSniffingTime * 1000);
 
 			Log.Write(true, Log.Level.DEBUG, $"K-9 AI [{Dog.Handle}]", $"Searching for player in nearby area");
+		}
+
+		private void SearchArea_OnUpdate()
+		{
+			Task nextState = ChooseNextState();
+			if (State != nextState)
+			{
+				State = nextState;
+				return;
+			}
+
+			NavMeshRouteResult eRouteResult = Dog.GetNavMeshRouteResult();
+			int iCurrentTime = Environment.TickCount;
+			if (eRouteResult == NavMeshRouteResult.RouteFound)
+				TimeSinceLastGoodRouteWasFound = iCurrentTime;
+
+			// Arrived: earlier bad routes no longer count. Right by the hidden player the dog turns
+			// to them and taunts, anywhere else it sniffs around.
+			if (eRouteResult == NavMeshRouteResult.TaskNotFound && GameTimeInState > 1000)
+			{
+				TicksSearchRestartForBadRoute = 0;
+				if (Me.IsPlaying && Dog.Position.DistanceTo(Me.Position) < MinSearchDistance)
+					State = Task.TurnToTarget;
+				else
+					State = Task.SearchAnimation;
+				return;
+			}
+
+			// With no route for 3 s the area search starts over, counting the failure; each count
+			// makes the next search less demanding (see SearchArea_OnEnter).
+			if (iCurrentTime - TimeSinceLastGoodRouteWasFound > 3000)
+			{
+				TicksSearchRestartForBadRoute++;
+				Flags |= FSM_Flags.RestartCurrentState;
+			}
 		}
 
 		private void SearchArea_OnExit()
@@ -2114,6 +2191,24 @@ namespace SixStar.AI.Definitions
 			Dog.BlockPermanentEvents = false;
 			Dog.Task.ClearLookAt();
 			StreamingController.Remove(TauntDictionary);
+		}
+
+		private void TauntOnFoot_OnEnter()
+		{
+			Ped targetPed = Target ?? Me.Ped;
+
+			Dog.BlockPermanentEvents = true;
+			Dog.Task.LookAt(targetPed);
+
+			// The taunt loops until the state changes. Following and turning load the dictionary
+			// beforehand; if it is still streaming the dog only looks at the target.
+			if (StreamingController.Load(TauntDictionary))
+			{
+				Dog.Task.PlayAnimation(TauntAnimation, AnimationBlendDelta.InstantBlendIn, AnimationBlendDelta.NormalBlendOut, -1, AnimationFlags.Loop);
+				Dog.ForceAIAndAnimationUpdate(false);
+			}
+
+			Log.Write(true, Log.Level.DEBUG, $"K-9 AI [{Dog.Handle}]", $"Taunt {(targetPed == Me.Ped ? "player" : "target")}: {targetPed.Handle}");
 		}
 
 		private void TauntOnFoot_OnUpdate()

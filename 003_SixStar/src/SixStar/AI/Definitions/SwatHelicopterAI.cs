@@ -187,7 +187,7 @@ namespace SixStar.AI.Definitions {
 		/// turned into a cop, and the ped is added to the incident's cops.
 		/// </summary>
 		private Ped CreateExtraPassenger(PedSpawnInfo pInfo, VehicleSeat seat) {
-			Ped newPed = Helicopter.SpawnPedOnSeat(seat, pInfo);
+			Ped newPed = SixStarResponse.SpawnPedOnSeat(Helicopter, seat, pInfo);
 			if (!newPed.IsUsable()) {
 				return null;
 			}
