@@ -16,9 +16,11 @@ public sealed class TestGame : IDisposable
 
 	public TestGame()
 	{
-		var built = AppDomain.CurrentDomain.BaseDirectory;
-		while (!File.Exists(Path.Combine(built, "game", "ScriptHost.exe"))) built = Path.GetDirectoryName(built.TrimEnd('/'));
-		Process.Start("cp", $"-a \"{Path.Combine(built, "game")}\" \"{Dir}\"").WaitForExit();
+		// build.sh names the built game folder; without it, the game/ folder above the tests.
+		var built = Environment.GetEnvironmentVariable("GAME_DIR");
+		for (var dir = AppDomain.CurrentDomain.BaseDirectory; built == null; dir = Path.GetDirectoryName(dir.TrimEnd('/')))
+			if (File.Exists(Path.Combine(dir, "game", "ScriptHost.exe"))) built = Path.Combine(dir, "game");
+		Process.Start("cp", $"-a \"{built}\" \"{Dir}\"").WaitForExit();
 	}
 
 	public string Path_(string relative) => Path.Combine(Dir, relative);
