@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using ScriptHost;
 using Xunit;
@@ -26,6 +27,16 @@ public sealed class TestGame : IDisposable
 	public string Path_(string relative) => Path.Combine(Dir, relative);
 	public string Read(string relative) => File.ReadAllText(Path_(relative));
 	public void Write(string relative, string text) => File.WriteAllText(Path_(relative), text);
+
+	/// <summary>What SixStarResponse wrote to its log in this game folder.</summary>
+	public string ModLog => File.Exists(Path_("SixStarResponse.log")) ? Read("SixStarResponse.log") : "";
+
+	[DllImport("libdl.so.2")] static extern IntPtr dlopen(string file, int mode);
+	[DllImport("libdl.so.2")] static extern IntPtr dlsym(IntPtr handle, string name);
+
+	/// <summary>An export of the plugin stand-in as the mod loaded it from this game folder (same file, so the same state).</summary>
+	public T Plugin<T>(string export) where T : Delegate =>
+		Marshal.GetDelegateForFunctionPointer<T>(dlsym(dlopen(Path_("scripts/libRDE_Auxiliary.asi.so"), 2), export));
 
 	/// <summary>Starts the host on the folder: loads the parts and creates their scripts. Returns what it printed.</summary>
 	public string Start()
