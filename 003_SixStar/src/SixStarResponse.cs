@@ -403,13 +403,15 @@ public partial class SixStarResponse : Script
 
         /// <summary>
         /// Adds each dead ped of a configured model killed by the player to the set, counting it
-        /// once, and tells whether the count has reached the threshold.
+        /// once, and tells whether the count has reached the threshold. A ped already counted
+        /// toward a lower star does not count again.
         /// </summary>
         static bool CountKills(HashSet<Ped> killedPeds, ref int pedsKilled, int threshold)
         {
+            HashSet<Ped>[] counted = { EntityMonitor.SixStarKilledPeds, EntityMonitor.SevenStarKilledPeds, EntityMonitor.EightStarKilledPeds, EntityMonitor.NineStarKilledPeds, EntityMonitor.TenStarKilledPeds };
             foreach (Ped ped in World.GetAllPeds(Storage.PedSpawnInfoModelDictionary.Keys.ToArray()))
             {
-                if (ped.IsDead && ped.Killer == Me.Ped && killedPeds.Add(ped))
+                if (ped.IsDead && ped.Killer == Me.Ped && !counted.Any(set => set.Contains(ped)) && killedPeds.Add(ped))
                 {
                     pedsKilled++;
                     Log.Write(Log.Level.DEBUG, ScriptName, $"Peds killed: {pedsKilled} Threshold: {threshold}");

@@ -1,8 +1,10 @@
 // Stand-in for the hooking library EasyHook: the members SixStarResponse calls (LocalHook.Create,
 // LocalHook.GetProcAddress, ThreadACL.SetExclusiveACL, HookBypassAddress, Dispose). A hook records its
 // target address, its delegate and its thread list, and changes no code: the target runs as before, so
-// the address that bypasses the hook is the target itself.
+// the address that bypasses the hook is the target itself. The hooks in place are listed (Installed), so
+// that the host can stand in for the game calling a hooked function: the hook's delegate runs.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -34,6 +36,14 @@ public sealed class LocalHook : IDisposable
 
 	LocalHook() { }
 
+	static readonly List<LocalHook> installed = new List<LocalHook>();
+
+	/// <summary>The hooks made and not yet disposed, oldest first.</summary>
+	public static LocalHook[] Installed
+	{
+		get { lock (installed) return installed.ToArray(); }
+	}
+
 	/// <summary>The entry point the hook was made for.</summary>
 	public IntPtr TargetProc { get; private set; }
 
@@ -51,7 +61,9 @@ public sealed class LocalHook : IDisposable
 	{
 		if (targetProc == IntPtr.Zero) throw new ArgumentException("The given function pointer does not map to executable memory.", nameof(targetProc));
 		if (newProc == null) throw new ArgumentException("No delegate given.", nameof(newProc));
-		return new LocalHook { TargetProc = targetProc, HookProc = newProc, Callback = callback };
+		var hook = new LocalHook { TargetProc = targetProc, HookProc = newProc, Callback = callback };
+		lock (installed) installed.Add(hook);
+		return hook;
 	}
 
 	/// <summary>
@@ -76,6 +88,7 @@ public sealed class LocalHook : IDisposable
 
 	public void Dispose()
 	{
+		lock (installed) installed.Remove(this);
 		disposed = true;
 		HookProc = null;
 		Callback = null;

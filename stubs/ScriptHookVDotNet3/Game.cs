@@ -25,7 +25,8 @@ public struct Model : IEquatable<Model>, INativeValue, IScriptStreamingResource
 	internal ModelInfo Info => Sim.GetModel(Hash);
 	public bool IsValid => Info != null;
 	public bool IsInCdImage => Info != null;
-	/// <summary>The plain world streams instantly: a model it knows is loaded at once.</summary>
+	/// <summary>The plain world streams instantly: a model it knows is loaded at once. A request and a release
+	/// are kept and printed with the other streamed resources (Streaming.cs).</summary>
 	public bool IsLoaded => Info != null;
 	public bool IsCollisionLoaded => Info != null;
 	public bool IsVehicle => Info?.IsVehicle ?? false;
@@ -62,10 +63,14 @@ public struct Model : IEquatable<Model>, INativeValue, IScriptStreamingResource
 	}
 	public void GetDimensions(out Vector3 min, out Vector3 max) => (min, max) = Dimensions;
 
-	public bool Request(int timeout) => IsInCdImage;
-	public void Request() { }
+	public bool Request(int timeout)
+	{
+		Request();
+		return IsInCdImage;
+	}
+	public void Request() { if (IsInCdImage) Streamed.Load("model", Info.Name); }
 	public void RequestCollision() { }
-	public void MarkAsNoLongerNeeded() { }
+	public void MarkAsNoLongerNeeded() { if (IsInCdImage) Streamed.Release("model", Info.Name); }
 
 	public static implicit operator Model(string name) => new Model(name);
 	public static implicit operator Model(int hash) => new Model(hash);

@@ -154,6 +154,16 @@ static class Natives
 			return null;
 		});
 		On(Hash._GET_FAKE_WANTED_LEVEL, a => Sim.FakeWantedLevel);
+		// The police follow a tracked vehicle wherever it is (the air radar); the change is printed.
+		On(Hash.SET_POLICE_FOCUS_WILL_TRACK_VEHICLE, a =>
+		{
+			var v = Thing(a[0]);
+			if (v?.Kind != ThingKind.Vehicle) return null;
+			var was = v.Settings.TryGetValue("PoliceFocusTrack", out var old) && (bool)old;
+			v.Settings["PoliceFocusTrack"] = a[1].Bool;
+			if (was != a[1].Bool) Sim.Print($"vehicle #{v.Handle} police focus {(a[1].Bool ? "on" : "off")}");
+			return null;
+		});
 		On(Hash.IS_PLAYER_BEING_CHASED, a => Sim.WantedLevel > 0 && !Sim.WantedGrayedOut);
 		On(Hash.GET_TIME_SINCE_LAST_ARREST, a => -1);
 		On(Hash.GET_TIME_SINCE_LAST_DEATH, a => -1);
@@ -232,10 +242,11 @@ static class Natives
 		On(Hash.SET_VEHICLE_COLOURS, a =>
 		{
 			var v = Thing(a[0]);
-			if (v != null)
+			if (v != null && (v.PrimaryColor != a[1].Int || v.SecondaryColor != a[2].Int))
 			{
 				v.PrimaryColor = a[1].Int;
 				v.SecondaryColor = a[2].Int;
+				Sim.Print($"vehicle #{v.Handle} colours {v.PrimaryColor}/{v.SecondaryColor}");
 			}
 			return null;
 		});
@@ -253,6 +264,8 @@ static class Natives
 			return null;
 		});
 		On(Hash.DOES_VEHICLE_HAVE_SEARCHLIGHT, a => Thing(a[0])?.Model?.IsHelicopter ?? false);
+		// The plain world has no fire and no engine damage: a vehicle can be driven until it is wrecked.
+		On(Hash.IS_VEHICLE_DRIVEABLE, a => Thing(a[0]) is var v && v?.Kind == ThingKind.Vehicle && !v.IsDead);
 		On(Hash.SET_VEHICLE_INTERIORLIGHT, a =>
 		{
 			var v = Thing(a[0]);
@@ -280,11 +293,26 @@ static class Natives
 			}
 		});
 
-		// Peds.
+		// Peds. A ped perceives a target within the range asked, or its own seeing range when none is asked (-1).
+		On(Hash.IS_TARGET_PED_IN_PERCEPTION_AREA, a =>
+		{
+			var range = a.Length > 3 && a[3].Float > 0 ? a[3].Float : new Ped(a[0].Int).SeeingRange;
+			return Thing(a[0])?.Kind == ThingKind.Ped && Thing(a[1])?.Kind == ThingKind.Ped && new Ped(a[0].Int).Position.DistanceTo(new Ped(a[1].Int).Position) <= range;
+		});
 		On(Hash.SET_PED_AS_COP, a =>
 		{
 			if (Thing(a[0])?.Kind == ThingKind.Ped) new Ped(a[0].Int).SetAsCop(true);
 			return null;
+		});
+
+		// Spawn points: the plain world has no camera angle and no walls, so the player sees what is within 150 m
+		// (as Entity.IsOnScreen); a point is taken when a mission entity stands inside the box around it.
+		On(Hash.IS_SPHERE_VISIBLE, a => Sim.Get(Sim.PlayerPed).Position.DistanceTo(At(a, 0)) - a[3].Float < 150f);
+		On(Hash.IS_POINT_OBSCURED_BY_A_MISSION_ENTITY, a =>
+		{
+			var p = At(a, 0);
+			return Sim.Things.Values.Any(t => (t.IsMissionEntity || t.PopulationType == (int)EntityPopulationType.Mission) && System.Math.Abs(t.Position.X - p.X) <= a[3].Float
+				&& System.Math.Abs(t.Position.Y - p.Y) <= a[4].Float && System.Math.Abs(t.Position.Z - p.Z) <= a[5].Float);
 		});
 
 		// Heights of the plain world: the ground, and the sea at 0.

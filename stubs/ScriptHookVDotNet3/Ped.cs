@@ -74,7 +74,10 @@ public sealed class Ped : Entity
 		if (value) Data.ConfigFlags.Add((int)configFlagToggle);
 		else Data.ConfigFlags.Remove((int)configFlagToggle);
 	}
-	public bool GetResetFlag(PedResetFlagToggles configFlag) => Exists() && Data.ResetFlags.Contains((int)configFlag);
+	const int IsInCombatResetFlag = 205;
+	/// <summary>A reset flag set this frame; the game sets IsInCombat (205) on each frame the ped runs a combat task.</summary>
+	public bool GetResetFlag(PedResetFlagToggles configFlag) =>
+		Exists() && (Data.ResetFlags.Contains((int)configFlag) || (int)configFlag == IsInCombatResetFlag && IsInCombat);
 	public void SetResetFlag(PedResetFlagToggles configFlag, bool value)
 	{
 		if (!Exists()) return;

@@ -498,10 +498,13 @@ w_pi_flaregun_shell prop
 		Print($"wanted level {level}");
 	}
 
-	/// <summary>Moves the world on by one frame: vehicles and peds on foot go by their velocity.</summary>
+	/// <summary>Moves the world on by one frame: vehicles and peds on foot go by their velocity; a combat task
+	/// whose target is dead or gone ends.</summary>
 	public static void Step(int frameMs)
 	{
 		var seconds = frameMs / 1000f;
+		foreach (var t in Things.Values.Where(t => t.Task.StartsWith("Combat") && t.TaskTarget != 0 && (Get(t.TaskTarget)?.IsDead ?? true)).ToList())
+			SetTask(t.Handle, "", 0, t.Position, 0);
 		foreach (var t in Things.Values)
 		{
 			if (t.VehicleHandle != 0 || t.Velocity == Vector3.Zero || t.IsDead) continue;

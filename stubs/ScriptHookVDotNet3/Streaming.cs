@@ -1,6 +1,7 @@
 // Stand-in for the script host's streaming resources (clip dictionaries and clips, clip sets, weapon
-// assets, texture dictionaries). The plain world streams instantly: a resource is loaded once requested
-// and stays loaded until it is marked as no longer needed; the world keeps the set of loaded names.
+// assets, texture dictionaries; models request and release through the same list). The plain world
+// streams instantly: a resource is loaded once requested and stays loaded until it is marked as no longer
+// needed; the world keeps the set of loaded names and prints each load and release.
 using System;
 using System.Collections.Generic;
 using GTA.Native;
@@ -19,8 +20,14 @@ static class Streamed
 {
 	static readonly HashSet<string> Loaded = new HashSet<string>();
 	public static bool IsLoaded(string kind, string name) => Loaded.Contains(kind + ":" + name);
-	public static void Load(string kind, string name) { if (!string.IsNullOrEmpty(name)) Loaded.Add(kind + ":" + name); }
-	public static void Release(string kind, string name) => Loaded.Remove(kind + ":" + name);
+	public static void Load(string kind, string name)
+	{
+		if (!string.IsNullOrEmpty(name) && Loaded.Add(kind + ":" + name)) Sim.Print($"streaming: {kind} {name} loaded");
+	}
+	public static void Release(string kind, string name)
+	{
+		if (Loaded.Remove(kind + ":" + name)) Sim.Print($"streaming: {kind} {name} released");
+	}
 	public static void Reset() => Loaded.Clear();
 }
 
@@ -94,11 +101,11 @@ public struct WeaponAsset : IEquatable<WeaponAsset>, INativeValue, IScriptStream
 	/// <summary>A hash is a weapon of the plain world when the weapon list names it.</summary>
 	public bool IsValid => Enum.IsDefined(typeof(WeaponHash), unchecked((uint)Hash));
 	public bool IsValidAsWeaponHash => IsValid;
-	public bool IsLoaded => Streamed.IsLoaded("weapon", Hash.ToString());
+	public bool IsLoaded => Streamed.IsLoaded("weapon", ToString());
 
-	public void Request() => Streamed.Load("weapon", Hash.ToString());
+	public void Request() => Streamed.Load("weapon", ToString());
 	public bool Request(int timeout) { Request(); return IsLoaded; }
-	public void MarkAsNoLongerNeeded() => Streamed.Release("weapon", Hash.ToString());
+	public void MarkAsNoLongerNeeded() => Streamed.Release("weapon", ToString());
 
 	public static implicit operator WeaponAsset(WeaponHash hash) => new WeaponAsset(hash);
 	public static implicit operator WeaponAsset(int hash) => new WeaponAsset(hash);

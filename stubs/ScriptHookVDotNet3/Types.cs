@@ -133,12 +133,18 @@ public struct EntityDamageRecord
 	public int GameTime { get; internal set; }
 }
 
-/// <summary>The damage an entity took; the plain world does no damage, so there are none.</summary>
+/// <summary>The damage an entity took. The plain world does no damage of its own: an entity that was killed by
+/// another has the one record of that kill, none otherwise.</summary>
 public sealed class EntityDamageRecordCollection : IEnumerable<EntityDamageRecord>
 {
-	internal EntityDamageRecordCollection(Entity owner) { }
+	readonly Entity owner;
 
-	public EntityDamageRecord[] GetAllDamageRecords() => new EntityDamageRecord[0];
+	internal EntityDamageRecordCollection(Entity owner) { this.owner = owner; }
+
+	public EntityDamageRecord[] GetAllDamageRecords() =>
+		Sim.Get(owner.Handle) is var t && t != null && t.IsDead && t.Killer != 0 && Sim.Get(t.Killer) != null
+			? new[] { new EntityDamageRecord { Victim = owner, Attacker = Entity.FromHandle(t.Killer) } }
+			: new EntityDamageRecord[0];
 	public IEnumerator<EntityDamageRecord> GetEnumerator() => ((IEnumerable<EntityDamageRecord>)GetAllDamageRecords()).GetEnumerator();
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

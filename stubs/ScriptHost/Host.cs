@@ -21,8 +21,11 @@ public sealed class Host : MarshalByRefObject
   player X Y Z [HEADING]        move the player (on foot)
   enter #VEHICLE [SEAT]         put the player in a vehicle (seat -1 is the driver)
   speed #ENTITY SPEED           set an entity's speed along its heading, in m/s
-  vehicle MODEL X Y Z [HEADING] [persistent] [livery=N] [lock=N]
-  ped MODEL X Y Z [HEADING] [persistent] [in=#VEHICLE[:SEAT]] [cN=DRAWABLE/TEXTURE] [pN=DRAWABLE/TEXTURE]
+  move #ENTITY X Y Z            put an entity somewhere, a vehicle with its occupants (e.g. fly the player's helicopter)
+  vehicle MODEL X Y Z [HEADING] [persistent] [livery=N] [lock=N] [pop=TYPE]
+  ped MODEL X Y Z [HEADING] [persistent] [in=#VEHICLE[:SEAT]] [cN=DRAWABLE/TEXTURE] [pN=DRAWABLE/TEXTURE] [pop=TYPE]
+      pop=TYPE: the population the entity belongs to (EntityPopulationType, e.g. RandomAmbient for the world's own)
+  fight #PED #TARGET            the ped attacks the target, and the target fights back (combat tasks both ways)
   kill #ENTITY [by #KILLER]     set an entity's health to 0; the player is the killer unless another is named
   delete #ENTITY                remove an entity from the world
   model NAME KIND [CLASS] [seats=N] [liveries=N]   teach the world a model
@@ -31,6 +34,11 @@ public sealed class Host : MarshalByRefObject
   key KEY [MODIFIER...]         press a key (names of System.Windows.Forms.Keys)
   world                         print the world
   show #ENTITY                  print one entity
+  hooks                         list the hooks the scripts installed (number, target address, handler)
+  call N [ARG...]               the game calls the function hook N sits on, so the hook's handler runs with the
+                                arguments (numbers, or names for their hash); prints what it returns. A handler
+                                that passes the call on to the game's own function cannot run here (no game code)
+  abort                         abort all scripts (raises Aborted), as the host does when it reloads or ends
   quit";
 
 	readonly StringBuilder output = new StringBuilder();
@@ -107,6 +115,11 @@ public sealed class Host : MarshalByRefObject
 			case "enter":
 				Sim.PutInVehicle(Sim.PlayerPed, Handle(a[1]), a.Length > 2 ? int.Parse(a[2]) : -1);
 				break;
+			case "move":
+				var carried = Sim.Get(Handle(a[1]));
+				carried.Position = new Vector3(F(a[2]), F(a[3]), F(a[4]));
+				foreach (var occupant in carried.Seats.Values) Sim.Get(occupant).Position = carried.Position;
+				break;
 			case "speed":
 				var moving = Entity.FromHandle(Handle(a[1]));
 				moving.Velocity = moving.ForwardVector * F(a[2]);
@@ -114,6 +127,12 @@ public sealed class Host : MarshalByRefObject
 			case "vehicle":
 			case "ped":
 				Spawn(a);
+				break;
+			case "fight":
+				var attacker = new Ped(Handle(a[1]));
+				var target = new Ped(Handle(a[2]));
+				attacker.Task.Combat(target);
+				target.Task.Combat(attacker);
 				break;
 			case "kill":
 				var victim = Sim.Get(Handle(a[1]));
@@ -143,6 +162,20 @@ public sealed class Host : MarshalByRefObject
 			case "show":
 				Print(Sim.Describe(Sim.Get(Handle(a[1]))));
 				break;
+			case "abort":
+				ScriptDomain.AbortAll();
+				break;
+			case "hooks":
+				var hooks = InstalledHooks();
+				for (var i = 0; i < hooks.Length; i++)
+				{
+					var handler = (Delegate)Property(hooks[i], "HookProc");
+					Print($"hook {i + 1} at 0x{(long)(IntPtr)Property(hooks[i], "TargetProc"):X} -> {handler.Method.DeclaringType.FullName}.{handler.Method.Name}({string.Join(", ", handler.Method.GetParameters().Select(p => p.ParameterType.Name))})");
+				}
+				break;
+			case "call":
+				CallHook(InstalledHooks()[int.Parse(a[1]) - 1], a.Skip(2).ToArray());
+				break;
 			case "help":
 				Print(Help);
 				break;
@@ -150,6 +183,41 @@ public sealed class Host : MarshalByRefObject
 				Print($"unknown command '{a[0]}'; try help");
 				break;
 		}
+	}
+
+	/// <summary>The hooks the scripts installed through the hooking library, as it lists them.</summary>
+	static object[] InstalledHooks()
+	{
+		var type = AppDomain.CurrentDomain.GetAssemblies().Select(x => x.GetType("EasyHook.LocalHook")).FirstOrDefault(t => t != null);
+		return ((Array)type?.GetProperty("Installed").GetValue(null))?.Cast<object>().ToArray() ?? new object[0];
+	}
+
+	static object Property(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
+
+	/// <summary>Runs a hook's handler as the game's call to the hooked function would, and prints its result.</summary>
+	void CallHook(object hook, string[] args)
+	{
+		var handler = (Delegate)Property(hook, "HookProc");
+		var parameters = handler.Method.GetParameters();
+		var values = parameters.Select((p, i) => Argument(p.ParameterType, args[i])).ToArray();
+		object result;
+		try { result = handler.DynamicInvoke(values); }
+		catch (TargetInvocationException ex) { throw ex.InnerException; }
+		Print(handler.Method.ReturnType == typeof(void) ? "call returned" : $"call returned {(result is IntPtr p ? $"0x{(long)p:X}" : result)}");
+	}
+
+	/// <summary>A number (decimal or 0x hex) of the parameter's type; a name stands for its hash.</summary>
+	static object Argument(Type type, string text)
+	{
+		if (type == typeof(float)) return F(text);
+		if (type == typeof(bool)) return bool.Parse(text);
+		var value = text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? long.Parse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture)
+			: long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number) ? number : Sim.Joaat(text);
+		if (type == typeof(IntPtr)) return new IntPtr(value);
+		if (type == typeof(int)) return unchecked((int)value);
+		if (type == typeof(uint)) return unchecked((uint)value);
+		if (type == typeof(ulong)) return unchecked((ulong)value);
+		return value;
 	}
 
 	void Spawn(string[] a)
@@ -167,6 +235,7 @@ public sealed class Host : MarshalByRefObject
 			if (option == "persistent") t.IsPersistent = true;
 			else if (kv[0] == "livery") t.Livery = int.Parse(kv[1]);
 			else if (kv[0] == "lock") t.LockStatus = int.Parse(kv[1]);
+			else if (kv[0] == "pop") t.PopulationType = (int)Enum.Parse(typeof(EntityPopulationType), kv[1], true);
 			else if (kv[0] == "in")
 			{
 				var seat = kv[1].Split(':');

@@ -5,11 +5,12 @@
  * BOOL (int32_t), an enum an int, a long 64 bits, an IntPtr a pointer.
  * It keeps the plain state the plugin keeps for the mod: the player's wanted score, the suppressed
  * dispatch types, blip control and the suppressed blip hashes and pointers, the token of the
- * connected mod, and the queue of dispatch entities (empty unless a test fills it through
- * TestPushDispatchEntity). There is no game here: the exports that would act on the game's internals
- * (native addresses and hash translation, the script thread, tasks and groups for peds, searchlights,
- * model and vehicle-set overrides for the game's scripts, spawning through the game's dispatch)
- * do nothing and return zero or false; no roadblocks are ever queued. */
+ * connected mod, the vehicle set the mod last answered the game's dispatch with and the pilot it named
+ * (TestGetLastVehicleSetHash shows the set), and the queue of dispatch entities (empty unless a test
+ * fills it through TestPushDispatchEntity). There is no game here: the exports that would act on the
+ * game's internals (native addresses and hash translation, the script thread, tasks and groups for peds,
+ * searchlights, model overrides for the game's scripts, spawning through the game's dispatch) do nothing
+ * and return zero or false; no roadblocks are ever queued. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -61,6 +62,7 @@ static set suppressed_dispatch, suppressed_blip_hashes, suppressed_blip_pointers
 static int32_t blip_control;
 static int64_t last_token, connected_token;
 static unsigned ui_ticks;
+static int32_t last_vehicle_set_hash, next_helicopter_pilot;
 
 /* Matches Memory.DispatchEntity. */
 typedef struct { int32_t Handle, DispatchType, VehicleHandle, TagHash; } DispatchEntity;
@@ -223,6 +225,25 @@ void ReleaseStructure(void *structure, int32_t type)
 	(void)type;
 }
 
+/* Vehicle sets: the set the mod last gave the game's dispatch (the game tags what it spawns from it with this
+   hash), and the pilot model for the next helicopter; returns the pilot it replaces. */
+
+void SetLastVehicleSetHash(int32_t hash)
+{
+	pthread_mutex_lock(&lock);
+	last_vehicle_set_hash = hash;
+	pthread_mutex_unlock(&lock);
+}
+
+uint32_t SetNextHelicopterPilot(int32_t hash)
+{
+	pthread_mutex_lock(&lock);
+	uint32_t old = (uint32_t)next_helicopter_pilot;
+	next_helicopter_pilot = hash;
+	pthread_mutex_unlock(&lock);
+	return old;
+}
+
 /* For tests only, not an export of the plugin: what the game's dispatch would queue for the mod. */
 
 int32_t TestPushDispatchEntity(int32_t handle, int32_t dispatchType, int32_t vehicleHandle, int32_t tagHash)
@@ -240,6 +261,15 @@ int32_t TestPushDispatchEntity(int32_t handle, int32_t dispatchType, int32_t veh
 	if (ok) dispatch_queue[dispatch_count++] = (DispatchEntity){ handle, dispatchType, vehicleHandle, tagHash };
 	pthread_mutex_unlock(&lock);
 	return ok;
+}
+
+/* For tests only: the vehicle set the mod last answered the game's dispatch with, 0 before any. */
+int32_t TestGetLastVehicleSetHash(void)
+{
+	pthread_mutex_lock(&lock);
+	int32_t v = last_vehicle_set_hash;
+	pthread_mutex_unlock(&lock);
+	return v;
 }
 
 /* For tests only: the token of the connected mod, 0 when none is connected. */
@@ -262,8 +292,6 @@ void CreateOrderForPed(void *ped) { (void)ped; }
 void CreateBasicManagerTaskForPed(void *ped) { (void)ped; }
 void CreateMoreBasicManagerTaskForPed(void *ped) { (void)ped; }
 int32_t CreatePedGroup(void **peds, uint32_t count) { (void)peds; (void)count; return 0; }
-void SetLastVehicleSetHash(int32_t hash) { (void)hash; }
-uint32_t SetNextHelicopterPilot(int32_t hash) { (void)hash; return 0; }
 void ClearGetEntityModelScripts(void) { }
 void AddGetEntityModelEntry(int32_t script, int32_t from, int32_t to) { (void)script; (void)from; (void)to; }
 void AddModelManagementEntry(int32_t script, int32_t from, int32_t count, int32_t *to) { (void)script; (void)from; (void)count; (void)to; }

@@ -497,8 +497,9 @@ namespace SixStar
             }
 
             // b2 is a copy, so the sprite chosen here for the vehicle type is never written back
-            // to the stored info.
-            var b2 = bData.BlipInfo.Value;
+            // to the stored info. A vehicle without info of its own starts empty and takes every
+            // field from the ped's info.
+            var b2 = bData.BlipInfo.GetValueOrDefault();
             if (IsSpriteGeneric(b2.Sprite))
             {
                 if (!b2.Sprite.HasValue || !IsSpriteGeneric(bInfo.Value.Sprite))
