@@ -587,12 +587,12 @@ namespace SixStar
 
             public CPathNode* GetNode(CPathNodeId id)
             {
-                // Regions at or above 1024, regions not loaded and out-of-range node indices
-                // return null instead of reading past the arrays.
+                // Regions at or above 1024 and out-of-range node indices return null instead of
+                // reading past the arrays.
                 if (id.RegionIndex < 1024)
                 {
                     var region = GetRegion(id.RegionIndex);
-                    if (region != null && id.NodeIndex < region->NodesCount)
+                    if (id.NodeIndex < region->NodesCount)
                     {
                         return region->GetNode(id.NodeIndex);
                     }
