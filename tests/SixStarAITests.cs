@@ -59,8 +59,9 @@ public class SixStarAITests
 	[Fact]
 	public void ControllerUpdatesAUnitAgainOnlyAfterItsTypesCheckInterval()
 	{
-		// The first Ground interval element counts: ten minutes of real time.
-		using var game = Game(("<AI Type=\"Ground\">", "<AI Type=\"Ground\"><CheckInterval>600000</CheckInterval>"));
+		// The first Ground interval element counts: a minute of real time. Intervals run from the machine's start
+		// (Environment.TickCount), and a machine that runs the tests has been up longer than that.
+		using var game = Game(("<AI Type=\"Ground\">", "<AI Type=\"Ground\"><CheckInterval>60000</CheckInterval>"));
 		game.Start();
 		var output = game.Run("wanted 2", "wait 10000");
 		var driver = Seat(game, Assert.Single(TestGame.Created(output, "police")), -1);

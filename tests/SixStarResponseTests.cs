@@ -73,6 +73,7 @@ public class SixStarResponseTests
 
 		var car = Assert.Single(TestGame.Created(output, "police"));
 		var heli = Assert.Single(TestGame.Created(output, "polmav"));
+		Assert.DoesNotContain("Ped group creation failed", game.ModLog);
 		Assert.Contains($"vehicle #{car} colours 111/0", output);
 		Assert.Collection(Crew(game, car).Select(game.Show),
 			driver => Assert.Matches($@"s_m_y_cop_01 .* in #{car} seat -1 weapons Pistol", driver),
@@ -120,6 +121,11 @@ public class SixStarResponseTests
 		Assert.Equal("CITY | Wanted Level: 6 | Flags: None", Classes(game.ModLog).Last());
 		// Seven stars take ten kills more (the default): the five counted for the sixth star don't count again.
 		Assert.DoesNotContain("SET_PLAYER_WANTED_LEVEL(7)", Kill(cops.Skip(5)));
+
+		// The next pursuit starts from the game's score for its level, and the earlier pursuit's bodies count toward none of its stars.
+		var next = game.Run("wanted 0", "wait 5000", "wanted 5", "wait 5000");
+		Assert.Equal("CITY | Wanted Level: 5 | Flags: None", Classes(game.ModLog).Last());
+		Assert.DoesNotContain("SET_PLAYER_WANTED_LEVEL(6)", next);
 	}
 
 	[Fact]
@@ -175,5 +181,8 @@ public class SixStarResponseTests
 		Assert.Single(TestGame.Created(on, "police"));
 		Assert.Equal(1, suppressed(PoliceAutomobile));
 		Assert.NotEqual(0, token());
+		// The game's dispatch gets the mod's vehicle set again.
+		var hook = Regex.Match(game.Run("hooks"), @"hook (\d+) at \S+ -> SixStar\.VehicleSetController\.GetVehicleSetOverride").Groups[1].Value;
+		Assert.Matches(@"call returned 0x[1-9A-F]", game.Run($"call {hook} POLICE_CAR"));
 	}
 }

@@ -11,10 +11,11 @@ public class SixStarSettingsTests
 	delegate long Long();
 
 	[Fact]
-	public void LoadsItsScriptsWithTheSampleIniAndLogsFromLogPrintLevelUp()
+	public void LoadsItsScriptsWithTheSampleIniAndLogsFromDebugUpWhenLogPrintLevelIsNoLevel()
 	{
 		using var game = new TestGame();
 		game.Write("SixStarResponse.log", "a line of an earlier run\n");
+		game.Write(Ini, game.Read(Ini).Replace("LogPrintLevel=DEBUG", "LogPrintLevel=LOUD"));
 		var startup = game.Start();
 		var output = game.Run("player 0 0 30", "wanted 2", "wait 10000"); // the city's spawn delay is up to 5 s
 
@@ -26,7 +27,7 @@ public class SixStarSettingsTests
 		Assert.Contains("script SixStar.AI.GroundAI_Controller started", output);
 		var log = game.ModLog;
 		Assert.DoesNotContain("earlier run", log);                     // OverwriteLogEachRun=1
-		Assert.Contains("<ResponseLoadouts>: Getting Loadout XML...", log); // INFO, above LogPrintLevel=DEBUG
+		Assert.Contains("<ResponseLoadouts>: Getting Loadout XML...", log); // INFO, above DEBUG
 		Assert.Contains("<VehicleSetController>: Registered set", log);   // DEBUG, at it
 		Assert.DoesNotContain("<EntityMonitor>: Monitoring vehicles", log); // VERBOSE, below it
 	}

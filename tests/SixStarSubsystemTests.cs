@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -8,6 +9,7 @@ public class SixStarSubsystemTests
 	const int PoliceAutomobile = 1; // SixStar.DispatchType.DT_PoliceAutomobile
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int TestPushDispatchEntity(int handle, int dispatchType, int vehicleHandle, int tagHash);
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int TestGetLastVehicleSetHash();
+	[UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int TestPushRoadblock(int vehicle, int ped, float x, float y, float z, int vehicleSetHash);
 
 	/// <summary>Ambient cops driving ambient police cars, with the player wanted; the INI can turn the police blips off.</summary>
 	static (int configured, int derived, string output) CopsInCars(TestGame game, bool blips = true)
@@ -100,6 +102,30 @@ public class SixStarSubsystemTests
 		var output = game.Run("tick");
 		Assert.Contains($"vehicle #{car} colours 111/0", output);
 		Assert.Contains($"ped #{cop} given weapon Pistol", output);
+	}
+
+	[Fact]
+	public void RoadblocksOfTheGamesDispatchKeepNewUnitsAwayWhileTheirVehiclesStand()
+	{
+		using var game = new TestGame();
+		game.Write(Ini, game.Read(Ini).Replace("LogPrintLevel=DEBUG", "LogPrintLevel=VERBOSE"));
+		game.Start();
+		var car = TestGame.Placed(game.Run("vehicle police 0 0 30"));
+		var cop = TestGame.Placed(game.Run($"ped s_m_y_cop_01 0 0 30 in=#{car}:-1"));
+		var push = game.Plugin<TestPushRoadblock>("TestPushRoadblock");
+		push(car, cop, 0, 0, 30, GTA.Sim.Joaat("lspd_patrol"));
+		push(0, 0, 9, 9, 30, GTA.Sim.Joaat("not_a_set"));
+		game.Run("tick");
+		Assert.Contains("Roadblock of lspd_patrol at X:0 Y:0 Z:30: 1 vehicles, 1 peds, 0 props", game.ModLog);
+		Assert.Contains("Found Roadblock with VehicleSetName invalid for", game.ModLog);
+
+		// A spawn point scores its distance to the nearest unit or standing roadblock, 1 when none is within reach.
+		static string[] Scores(string log) => Regex.Matches(log, @"Distance score: ([^;]+);").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToArray();
+		var unit = Assert.Single(TestGame.Created(game.Run("wanted 1", "wait 15000"), "police"));
+		Assert.DoesNotContain("1", Scores(game.ModLog));
+		var before = game.ModLog.Length;
+		Assert.Single(TestGame.Created(game.Run($"delete #{car}", $"delete #{unit}", "wait 15000"), "police"));
+		Assert.Equal(new[] { "1" }, Scores(game.ModLog.Substring(before)));
 	}
 
 	[Fact]

@@ -288,6 +288,8 @@ public partial class SixStarResponse : Script
                     // Redoes what OnAbort undid.
                     Token = Memory.ConnectSSR();
                     VehicleSetController.Hook();
+                    VehicleSetController.CurrentController = new VehicleSetController(new VehicleSetController.GetVehicleSetKey(GetVSCTag));
+                    RegisterDispatchGroups();
                     Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceAutomobile, true);
                     Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceBoat, true);
                     Memory.SetDispatchTypeSuppressed(DispatchType.DT_SwatAutomobile, true);
@@ -365,8 +367,12 @@ public partial class SixStarResponse : Script
             {
                 ForceWantedLevel = 0;
                 SixStars = SevenStars = EightStars = NineStars = TenStars = false;
+                DeadBeforePursuit = null;
                 return;
             }
+
+            // Bodies lying there when this pursuit began never count toward its stars.
+            DeadBeforePursuit ??= new HashSet<Ped>(World.GetAllPeds(Storage.PedSpawnInfoModelDictionary.Keys.ToArray()).Where(ped => ped.IsDead));
 
             int wantedLevel = Me.WantedLevel;
             if (ForceWantedLevel > wantedLevel && Me.NativeWantedLevel == 5)
@@ -404,14 +410,16 @@ public partial class SixStarResponse : Script
         /// <summary>
         /// Adds each dead ped of a configured model killed by the player to the set, counting it
         /// once, and tells whether the count has reached the threshold. A ped already counted
-        /// toward a lower star does not count again.
+        /// toward a lower star, or dead before this pursuit began, does not count.
         /// </summary>
+        static HashSet<Ped> DeadBeforePursuit;
+
         static bool CountKills(HashSet<Ped> killedPeds, ref int pedsKilled, int threshold)
         {
             HashSet<Ped>[] counted = { EntityMonitor.SixStarKilledPeds, EntityMonitor.SevenStarKilledPeds, EntityMonitor.EightStarKilledPeds, EntityMonitor.NineStarKilledPeds, EntityMonitor.TenStarKilledPeds };
             foreach (Ped ped in World.GetAllPeds(Storage.PedSpawnInfoModelDictionary.Keys.ToArray()))
             {
-                if (ped.IsDead && ped.Killer == Me.Ped && !counted.Any(set => set.Contains(ped)) && killedPeds.Add(ped))
+                if (ped.IsDead && ped.Killer == Me.Ped && !DeadBeforePursuit.Contains(ped) && !counted.Any(set => set.Contains(ped)) && killedPeds.Add(ped))
                 {
                     pedsKilled++;
                     Log.Write(Log.Level.DEBUG, ScriptName, $"Peds killed: {pedsKilled} Threshold: {threshold}");

@@ -165,8 +165,6 @@ public abstract class Entity : PoolObject, IEquatable<Entity>, ISpatial
 	public bool IsInAir => Exists() && HeightAboveGround > (Data.Model?.Height ?? 1.5f);
 	public bool IsUpsideDown => false;
 	public float UprightValue => 1f;
-	public bool IsOnFire => false;
-	public bool HasCollided => false;
 	public int LodDistance { get => Setting(nameof(LodDistance), 100); set => Set(nameof(LodDistance), value); }
 	public bool IsInvincible { get => Setting(nameof(IsInvincible), false); set => Set(nameof(IsInvincible), value); }
 	public bool IsFireProof { get => Setting(nameof(IsFireProof), false); set => Set(nameof(IsFireProof), value); }
@@ -197,16 +195,8 @@ public abstract class Entity : PoolObject, IEquatable<Entity>, ISpatial
 	/// <summary>The plain world has nothing that blocks the view.</summary>
 	public bool HasClearLineOfSightTo(Entity target, IntersectFlags losFlags = IntersectFlags.LosToEntity) => Exists() && target != null && target.Exists();
 	public bool HasClearLineOfSightToAdjustForCover(Entity target, IntersectFlags losFlags = IntersectFlags.LosToEntity) => HasClearLineOfSightTo(target, losFlags);
-	public bool HasBeenDamagedBy(Entity entity) => false;
 	public bool IsInRange(Vector3 position, float range) => Exists() && Position.DistanceTo(position) < range;
-	public bool IsInArea(Vector3 minBounds, Vector3 maxBounds)
-	{
-		var p = Position;
-		return p.X >= minBounds.X && p.Y >= minBounds.Y && p.Z >= minBounds.Z && p.X <= maxBounds.X && p.Y <= maxBounds.Y && p.Z <= maxBounds.Z;
-	}
-	public bool IsTouching(Entity entity) => false;
 	public void SetNoCollision(Entity entity, bool toggle) { }
-	public void ApplyForce(Vector3 direction, Vector3 rotation = default) { if (Exists()) Data.Velocity += direction; }
 
 	/// <summary>Animations are recorded as the entity's task; the plain world plays none.</summary>
 	public bool PlayAnimation(CrClipAsset crClipAsset, AnimationBlendDelta blendDelta, bool loop, bool holdLastFrame, bool driveToPose = false, float startPhase = 0f, AnimationFlags animFlags = AnimationFlags.None)

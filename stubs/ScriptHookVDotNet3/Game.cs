@@ -42,7 +42,6 @@ public struct Model : IEquatable<Model>, INativeValue, IScriptStreamingResource
 	public bool IsTank => Info?.IsTank ?? false;
 	public bool IsBlimp => IsVehicle && Info.VehicleType == VehicleType.Blimp;
 	public bool IsCar => IsVehicle && Info.VehicleType == VehicleType.Automobile;
-	public bool IsAmphibiousVehicle => false;
 	public bool IsTrain => IsVehicle && Info.VehicleType == VehicleType.Train;
 	public bool IsEmergencyVehicle => IsVehicle && Info.Class == VehicleClass.Emergency;
 	public bool IsLawEnforcementVehicle => IsEmergencyVehicle;
@@ -102,8 +101,6 @@ public sealed class Player : INativeValue
 	public Vehicle LastVehicle => Character.LastVehicle;
 	public bool IgnoredByPolice { get; set; }
 	public bool IgnoredByEveryone { get; set; }
-	public Entity TargetedEntity => null;
-	public bool IsTargeting(Entity entity) => false;
 
 	/// <summary>The player's blank block of memory (see GameMemory.cs).</summary>
 	public IntPtr MemoryAddress

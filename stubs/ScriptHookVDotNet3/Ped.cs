@@ -25,7 +25,6 @@ public sealed class Ped : Entity
 	public bool IsInBoat => IsInVehicle() && CurrentVehicle.Model.IsBoat;
 	public bool IsInFlyingVehicle => IsInHeli || IsInPlane;
 	public bool IsInSub => IsInVehicle() && CurrentVehicle.Model.IsSubmarine;
-	public bool IsEnteringVehicle => false;
 	public bool IsExitingVehicle => false;
 	public Vehicle VehicleTryingToEnter => null;
 	public Vehicle CurrentVehicle => IsInVehicle() ? new Vehicle(Data.VehicleHandle) : null;

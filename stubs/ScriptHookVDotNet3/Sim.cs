@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using GTA.Math;
 
 namespace GTA;
@@ -495,7 +496,25 @@ w_pi_flaregun_shell prop
 		}
 		WantedLevel = level;
 		if (level == 0) WantedGrayedOut = false;
+		SetWantedScore(DispatchData.GetWantedLevelThreshold(System.Math.Min(level, 5)));
 		Print($"wanted level {level}");
+	}
+
+	[DllImport("libdl.so.2")] static extern IntPtr dlopen(string file, int mode);
+	[DllImport("libdl.so.2")] static extern IntPtr dlsym(IntPtr handle, string name);
+	[DllImport("libdl.so.2")] static extern int dlclose(IntPtr handle);
+	delegate void SetPlayerWantedScore(int score);
+
+	/// <summary>The game keeps the player's wanted score with the level: a level applied brings its threshold, a
+	/// cleared level none. The auxiliary plugin reads that score for the mod, so its stand-in keeps it: the score
+	/// goes there when the mod has loaded the plugin from the game folder's scripts/.</summary>
+	static void SetWantedScore(int score)
+	{
+		const int RTLD_NOW = 2, RTLD_NOLOAD = 4;
+		var plugin = dlopen(System.IO.Path.GetFullPath("scripts/libRDE_Auxiliary.asi.so"), RTLD_NOW | RTLD_NOLOAD);
+		if (plugin == IntPtr.Zero) return;
+		Marshal.GetDelegateForFunctionPointer<SetPlayerWantedScore>(dlsym(plugin, "SetPlayerWantedScore"))(score);
+		dlclose(plugin);
 	}
 
 	/// <summary>Moves the world on by one frame: vehicles and peds on foot go by their velocity; a combat task

@@ -150,7 +150,7 @@ public sealed class Host : MarshalByRefObject
 				else { Sim.DefaultZone = a[1]; Sim.DefaultArea = a.Length > 2 ? a[2] : "None"; }
 				break;
 			case "wanted":
-				Sim.WantedLevel = int.Parse(a[1]);
+				Sim.SetWanted(int.Parse(a[1]));
 				break;
 			case "key":
 				var key = a.Skip(1).Select(k => (Keys)Enum.Parse(typeof(Keys), k, true)).Aggregate(Keys.None, (x, y) => x | y);

@@ -3,14 +3,16 @@
  * exports the mod imports (Memory.cs, BlipManager.cs, VehicleSetController.cs,
  * NativeOverrides/NativeOverrideControl.cs) with their declared signatures: a managed bool is a 4-byte
  * BOOL (int32_t), an enum an int, a long 64 bits, an IntPtr a pointer.
- * It keeps the plain state the plugin keeps for the mod: the player's wanted score, the suppressed
+ * It keeps the plain state the plugin keeps for the mod: the player's wanted score (the game's own: the
+ * stand-in game sets it with each wanted level it applies, through SetPlayerWantedScore), the suppressed
  * dispatch types, blip control and the suppressed blip hashes and pointers, the token of the
  * connected mod, the vehicle set the mod last answered the game's dispatch with and the pilot it named
- * (TestGetLastVehicleSetHash shows the set), and the queue of dispatch entities (empty unless a test
- * fills it through TestPushDispatchEntity). There is no game here: the exports that would act on the
- * game's internals (native addresses and hash translation, the script thread, tasks and groups for peds,
- * searchlights, model overrides for the game's scripts, spawning through the game's dispatch) do nothing
- * and return zero or false; no roadblocks are ever queued. */
+ * (TestGetLastVehicleSetHash shows the set), and the queues of dispatch entities and roadblocks (empty
+ * unless a test fills them through TestPushDispatchEntity and TestPushRoadblock). Ped groups are formed as
+ * the game forms them, from one to eight peds, and kept nowhere. There is no game here: the other exports
+ * that would act on the game's internals (native addresses and hash translation, the script thread, tasks
+ * for peds, searchlights, model overrides for the game's scripts, spawning through the game's dispatch) do
+ * nothing and return zero or false. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -68,6 +70,16 @@ static int32_t last_vehicle_set_hash, next_helicopter_pilot;
 typedef struct { int32_t Handle, DispatchType, VehicleHandle, TagHash; } DispatchEntity;
 static DispatchEntity *dispatch_queue;
 static size_t dispatch_count, dispatch_cap;
+
+/* Matches Memory.AuxRoadblockData: positions are four floats, the fourth unused. */
+typedef struct {
+	uint8_t isSpikeStrip, numPeds, numVehs, numObjs;
+	int32_t Peds[4], Vehicles[4], Objects[5], Target;
+	float DistanceToTarget, CenterPosition[4], SpawnPoints[24];
+	int32_t VehicleSetHash;
+} Roadblock;
+static Roadblock **roadblock_queue;
+static size_t roadblock_count, roadblock_cap;
 
 /* Wanted score */
 
@@ -213,16 +225,24 @@ int32_t GetNextDispatchEntity(DispatchEntity *entity)
 	return ok;
 }
 
-/* No roadblocks are ever queued here, so there is never a structure to hand out or release. */
-void *GetNextRoadblock(void)
+/* Takes the oldest queued roadblock; NULL when the queue is empty. The caller hands it back to ReleaseStructure. */
+Roadblock *GetNextRoadblock(void)
 {
-	return NULL;
+	pthread_mutex_lock(&lock);
+	Roadblock *roadblock = NULL;
+	if (roadblock_count > 0) {
+		roadblock = roadblock_queue[0];
+		memmove(roadblock_queue, roadblock_queue + 1, --roadblock_count * sizeof *roadblock_queue);
+	}
+	pthread_mutex_unlock(&lock);
+	return roadblock;
 }
 
+/* Frees a structure this plugin handed out (type 1 is a roadblock). */
 void ReleaseStructure(void *structure, int32_t type)
 {
-	(void)structure;
 	(void)type;
+	free(structure);
 }
 
 /* Vehicle sets: the set the mod last gave the game's dispatch (the game tags what it spawns from it with this
@@ -263,6 +283,36 @@ int32_t TestPushDispatchEntity(int32_t handle, int32_t dispatchType, int32_t veh
 	return ok;
 }
 
+/* For tests only: a roadblock the game's dispatch set up around one vehicle and one ped (0 for none), centred at x, y, z
+   and built from the vehicle set with that hash. */
+int32_t TestPushRoadblock(int32_t vehicle, int32_t ped, float x, float y, float z, int32_t vehicleSetHash)
+{
+	Roadblock *roadblock = calloc(1, sizeof *roadblock);
+	if (!roadblock) return 0;
+	roadblock->numVehs = vehicle != 0;
+	roadblock->Vehicles[0] = vehicle;
+	roadblock->numPeds = ped != 0;
+	roadblock->Peds[0] = ped;
+	roadblock->CenterPosition[0] = x;
+	roadblock->CenterPosition[1] = y;
+	roadblock->CenterPosition[2] = z;
+	roadblock->VehicleSetHash = vehicleSetHash;
+	pthread_mutex_lock(&lock);
+	if (roadblock_count == roadblock_cap) {
+		size_t cap = roadblock_cap ? roadblock_cap * 2 : 16;
+		Roadblock **more = realloc(roadblock_queue, cap * sizeof *more);
+		if (more) {
+			roadblock_queue = more;
+			roadblock_cap = cap;
+		}
+	}
+	int ok = roadblock_count < roadblock_cap;
+	if (ok) roadblock_queue[roadblock_count++] = roadblock;
+	pthread_mutex_unlock(&lock);
+	if (!ok) free(roadblock);
+	return ok;
+}
+
 /* For tests only: the vehicle set the mod last answered the game's dispatch with, 0 before any. */
 int32_t TestGetLastVehicleSetHash(void)
 {
@@ -281,6 +331,15 @@ int64_t TestGetConnectedToken(void)
 	return v;
 }
 
+/* Forms a group of the peds, the first leading, as the game does: one to eight peds, none of them missing. */
+int32_t CreatePedGroup(void **peds, uint32_t count)
+{
+	if (peds == NULL || count < 1 || count > 8) return 0;
+	for (uint32_t i = 0; i < count; i++)
+		if (peds[i] == NULL) return 0;
+	return 1;
+}
+
 /* What acts on the game's internals: nothing to act on here. */
 
 int32_t AddSearchlightInfo(void *parameters) { (void)parameters; return 0; }
@@ -291,7 +350,6 @@ int32_t SpawnDispatchVehicleForPlayerEx(int32_t hash, int32_t dispatchType) { (v
 void CreateOrderForPed(void *ped) { (void)ped; }
 void CreateBasicManagerTaskForPed(void *ped) { (void)ped; }
 void CreateMoreBasicManagerTaskForPed(void *ped) { (void)ped; }
-int32_t CreatePedGroup(void **peds, uint32_t count) { (void)peds; (void)count; return 0; }
 void ClearGetEntityModelScripts(void) { }
 void AddGetEntityModelEntry(int32_t script, int32_t from, int32_t to) { (void)script; (void)from; (void)to; }
 void AddModelManagementEntry(int32_t script, int32_t from, int32_t count, int32_t *to) { (void)script; (void)from; (void)count; (void)to; }

@@ -136,12 +136,17 @@ namespace SixStar
         }
 
         /// <summary>
-        /// True when the nearest vehicle node within the width of a road carries the highway
-        /// flag.
+        /// How far from a position, in metres, the node of the road it stands on is looked for, as
+        /// Dispatch looks for the road its target is on.
+        /// </summary>
+        private const float RoadNodeSearchRadius = 20f;
+
+        /// <summary>
+        /// True when the nearest vehicle node within RoadNodeSearchRadius carries the highway flag.
         /// </summary>
         public static bool IsOnHwy(this Vector3 position)
         {
-            PathNode node = PathFind.GetClosestVehicleNode(position, PathFinder.AllLanesThroughCenterWidth);
+            PathNode node = PathFind.GetClosestVehicleNode(position, RoadNodeSearchRadius);
             return node != null && node.GetVehicleNodePropertyFlags().HasFlag(VehiclePathNodePropertyFlags.Highway);
         }
 

@@ -237,7 +237,7 @@ namespace SixStar
                 DebugStopwatch = _cfg.getBool("Debug", "DebugStopwatch", false);
                 ZoneName = _cfg.getKey("Debug", "ZoneName", Keys.F7);
                 WantedToggle = _cfg.getKey("Debug", "WantedToggle", Keys.F8);
-                Enum.TryParse(_cfg.getString("Debug", "LogPrintLevel", "DEBUG"), true, out LogPrintLevel);
+                LogPrintLevel = Enum.TryParse(_cfg.getString("Debug", "LogPrintLevel", "DEBUG"), true, out Log.Level level) ? level : Log.Level.DEBUG;
             }
             // Index 0 is no wanted level and always allows zero vehicles; indexes 1 to 6 match the
             // star count.
