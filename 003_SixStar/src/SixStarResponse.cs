@@ -407,13 +407,13 @@ public partial class SixStarResponse : Script
             Log.Write(true, Log.Level.INFO, ScriptName, $"Wanted level raised to {ForceWantedLevel} stars, score {Memory.GetPlayerWantedScore()}");
         }
 
+        static HashSet<Ped> DeadBeforePursuit;
+
         /// <summary>
         /// Adds each dead ped of a configured model killed by the player to the set, counting it
         /// once, and tells whether the count has reached the threshold. A ped already counted
         /// toward a lower star, or dead before this pursuit began, does not count.
         /// </summary>
-        static HashSet<Ped> DeadBeforePursuit;
-
         static bool CountKills(HashSet<Ped> killedPeds, ref int pedsKilled, int threshold)
         {
             HashSet<Ped>[] counted = { EntityMonitor.SixStarKilledPeds, EntityMonitor.SevenStarKilledPeds, EntityMonitor.EightStarKilledPeds, EntityMonitor.NineStarKilledPeds, EntityMonitor.TenStarKilledPeds };
