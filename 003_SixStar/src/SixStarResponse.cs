@@ -242,16 +242,7 @@ public partial class SixStarResponse : Script
 				}
 			};
 			Storage.VehicleInfoDictionary[emptyInfo.Tag] = emptyInfo;
-			VehicleSetController.Hook();
-			// Must be set before RegisterDispatchGroups, which returns early without a controller.
-			VehicleSetController.CurrentController = new VehicleSetController(new VehicleSetController.GetVehicleSetKey(GetVSCTag));
-			RegisterDispatchGroups();
-			// The game's own car, boat and SWAT dispatch is suppressed so this script's spawns
-			// replace them; OnAbort reverses each step.
-			Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceAutomobile, true);
-			Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceBoat, true);
-			Memory.SetDispatchTypeSuppressed(DispatchType.DT_SwatAutomobile, true);
-			Memory.SetBlipControlEnabled(true);
+			TakeOverGameDispatch();
 			// Idle rate of 2 s; StartCheck switches to 1 s while wanted.
 			base.Interval = 2000;
 			base.Tick += this.OnTick;
@@ -259,6 +250,24 @@ public partial class SixStarResponse : Script
 			base.Aborted += this.OnAbort;
 		}
 
+
+        /// <summary>
+        /// Hooks the game's vehicle-set lookup with this script's sets and takes blips and the
+        /// game's car, boat and SWAT dispatch over; OnAbort reverses each step.
+        /// </summary>
+        void TakeOverGameDispatch()
+        {
+			VehicleSetController.Hook();
+			// Must be set before RegisterDispatchGroups, which returns early without a controller.
+			VehicleSetController.CurrentController = new VehicleSetController(new VehicleSetController.GetVehicleSetKey(GetVSCTag));
+			RegisterDispatchGroups();
+			// The game's own car, boat and SWAT dispatch is suppressed so this script's spawns
+			// replace them.
+			Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceAutomobile, true);
+			Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceBoat, true);
+			Memory.SetDispatchTypeSuppressed(DispatchType.DT_SwatAutomobile, true);
+			Memory.SetBlipControlEnabled(true);
+        }
 
         void OnAbort(object sender, EventArgs e)
         {
@@ -287,13 +296,7 @@ public partial class SixStarResponse : Script
                 {
                     // Redoes what OnAbort undid.
                     Token = Memory.ConnectSSR();
-                    VehicleSetController.Hook();
-                    VehicleSetController.CurrentController = new VehicleSetController(new VehicleSetController.GetVehicleSetKey(GetVSCTag));
-                    RegisterDispatchGroups();
-                    Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceAutomobile, true);
-                    Memory.SetDispatchTypeSuppressed(DispatchType.DT_PoliceBoat, true);
-                    Memory.SetDispatchTypeSuppressed(DispatchType.DT_SwatAutomobile, true);
-                    Memory.SetBlipControlEnabled(true);
+                    TakeOverGameDispatch();
                     Disabled = false;
                 }
                 else
