@@ -35,6 +35,20 @@ public class LiveryChangerTests
 	}
 
 	[Fact]
+	public void RetexturesThePropOfItsOwnAnchorAlsoBesideAnElementWithoutTextures()
+	{
+		using var game = new TestGame();
+		game.Write("scripts/LiveryChanger/LiveryChanger.xml", "<LiveryChanger Debug=\"true\" Cleanup=\"30\"><Models/><Peds><Ped IgnorePersistent=\"true\"><Name>s_m_y_cop_01</Name><HeadRaces/>"
+			+ "<LiveryDependents/><Zones><Zone><Name>DOWNT</Name><ComponentSets><Components><Component index=\"11\" drawable=\"0\"/>"
+			+ "<Prop index=\"1\" drawable=\"0\"><Texture race=\"0\">3</Texture></Prop></Components></ComponentSets></Zone></Zones></Ped></Peds></LiveryChanger>");
+		game.Start();
+		var ped = TestGame.Placed(game.Run("ped s_m_y_cop_01 5 5 30 p0=0/0 p1=0/0"));
+		game.Run("tick 20");
+
+		Assert.Contains("p0=0/0 p1=0/3", game.Show(ped));
+	}
+
+	[Fact]
 	public void StaysIdleWhenTheConfigLacksARequiredElement()
 	{
 		using var game = new TestGame();

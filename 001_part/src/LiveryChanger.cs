@@ -453,8 +453,8 @@ public class LiveryChanger : Script
                                 foreach (var component in sets.Elements("Components").Concat(sets.Elements("Components")))
                                 {
                                     // There are 14 slots: 0..11 for components and 12..13 for
-                                    // props. Every Prop element is stored in slot 12, whatever its
-                                    // index attribute says.
+                                    // props. A Prop element is stored in slot 12 plus its anchor
+                                    // index.
                                     var texturesets = new List<Texture>[14];
                                     foreach (var tex in component.Elements("Component").Concat(component.Elements("Prop")))
                                     {
@@ -466,7 +466,7 @@ public class LiveryChanger : Script
                                         {
                                             if (tex.Name == "Prop")
                                             {
-                                                i = 12;
+                                                i += 12;
                                             }
                                             if (Int32.TryParse(tex.Attribute("drawable").Value, out drawable))
                                             {
@@ -486,10 +486,9 @@ public class LiveryChanger : Script
                                                         }
                                                     }
                                                 }
-                                                // race holds the last Texture element's race; if
-                                                // that element failed to parse, race is left at that
-                                                // value and the lookup can throw.
-                                                texture.textures[race]?.TrimExcess();
+                                                // race holds the last Texture element's race; that
+                                                // list is trimmed only when it exists.
+                                                if (texture.textures.ContainsKey(race)) texture.textures[race].TrimExcess();
                                                 if (texturesets[i] == null)
                                                 {
                                                     texturesets[i] = new List<Texture>();
@@ -542,7 +541,7 @@ public class LiveryChanger : Script
                                 {
                                     if (tex.Name == "Prop")
                                     {
-                                        i = 12;
+                                        i += 12;
                                     }
                                     texture.drawable = drawable;
                                     foreach (var textures in tex.Elements("Texture"))
@@ -560,7 +559,7 @@ public class LiveryChanger : Script
                                             }
                                         }
                                     }
-                                    texture.textures[race]?.TrimExcess();
+                                    if (texture.textures.ContainsKey(race)) texture.textures[race].TrimExcess();
                                     if (texturesets[i] == null)
                                     {
                                         texturesets[i] = new List<Texture>();
