@@ -22,15 +22,16 @@ public class ParkedCarReplacementTests
 	}
 
 	[Fact]
-	public void AbortsWhenTheConfigLacksARequiredAttribute()
+	public void ReplacesTheCarsOfEveryConfigFileAlsoWithoutIntervalOrDebug()
 	{
 		using var game = new TestGame();
-		game.Write("scripts/ParkedCarReplacement.xml", "<ParkedCarReplacement Debug=\"true\"></ParkedCarReplacement>");
+		game.Write("scripts/ParkedCarReplacement2.xml", "<ParkedCarReplacement><ParkedCar ForceSpawn=\"true\"><Location x=\"50\" y=\"-50\" z=\"30\"/>"
+			+ "<Model>insurgent</Model><Range>3</Range><Heading>0</Heading><Distance>150</Distance></ParkedCar></ParkedCarReplacement>");
 		var startup = game.Start();
-		game.Run("player 101 100 30");
-		var output = game.Run("wait 6000");
+		var output = game.Run("player 20 80 30", "wait 6000");
 
-		Assert.Contains("script ParkedCarReplacement aborted", startup);
-		Assert.DoesNotContain("created", output);
+		Assert.DoesNotContain("script ParkedCarReplacement aborted", startup);
+		Assert.Single(TestGame.Created(output, "insurgent"));
+		Assert.Single(TestGame.Created(output, "blista"));
 	}
 }

@@ -250,23 +250,21 @@ public class ParkedCarReplacement : Script
 
                 var i = 0;
 
-                // Reading .Value on a missing attribute throws, and this fails the whole file, not
-                // just one setting.
-                if (int.TryParse(mainNode.Attribute("Interval").Value, out i))
+                // A missing or unparsable attribute leaves the current setting, not the whole
+                // file, at its default.
+                if (int.TryParse(mainNode.Attribute("Interval")?.Value, out i))
                 {
                     Interval = i;
                 }
 
-                if (!bool.TryParse(mainNode.Attribute("Debug").Value, out Logging.Debug))
+                if (!bool.TryParse(mainNode.Attribute("Debug")?.Value, out Logging.Debug))
                 {
                     Logging.Debug = false;
                 }
 
 
-                // The table is replaced for each file, so with several config files only the last
-                // one's locations stay.
-                _parkedCars = new Dictionary<Vector3, ParkedCar>(
-                    mainNode.Elements("ParkedCar").Count());
+                // The table carries over between files, so locations from every config file
+                // stay.
                 
                 foreach (var parkedCar in mainNode.Elements("ParkedCar"))
                 {
@@ -274,9 +272,8 @@ public class ParkedCarReplacement : Script
                     {
                         var p = new ParkedCar();
 
-                        // As with the Interval and Debug attributes, a missing ForceSpawn
-                        // attribute throws here and skips this entry, while unparsable text falls
-                        // back to false.
+                        // A missing ForceSpawn attribute throws here and skips this entry,
+                        // while unparsable text falls back to false.
                         if (!bool.TryParse(parkedCar.Attribute("ForceSpawn").Value, out p.ForceSpawn))
                         {
                             p.ForceSpawn = false;
