@@ -318,28 +318,28 @@ public static class ExtraExtensions
     /// <summary>
     /// These setters write the same column layout the getters read.
     /// </summary>
-    public static void SetSide(this Matrix matrix, Vector3 vector)
+    public static void SetSide(this ref Matrix matrix, Vector3 vector)
     {
         matrix[0, 0] = vector.X;
         matrix[1, 0] = vector.Y;
         matrix[2, 0] = vector.Z;
     }
 
-    public static void SetForward(this Matrix matrix, Vector3 vector)
+    public static void SetForward(this ref Matrix matrix, Vector3 vector)
     {
         matrix[0, 1] = vector.X;
         matrix[1, 1] = vector.Y;
         matrix[2, 1] = vector.Z;
     }
 
-    public static void SetUp(this Matrix matrix, Vector3 vector)
+    public static void SetUp(this ref Matrix matrix, Vector3 vector)
     {
         matrix[0, 2] = vector.X;
         matrix[1, 2] = vector.Y;
         matrix[2, 2] = vector.Z;
     }
 
-    public static void SetPosition(this Matrix matrix, Vector3 vector)
+    public static void SetPosition(this ref Matrix matrix, Vector3 vector)
     {
         matrix[0, 3] = vector.X;
         matrix[1, 3] = vector.Y;
