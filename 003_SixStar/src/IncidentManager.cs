@@ -105,7 +105,7 @@ public class IncidentManager : Script
         //Get New Incidents
         foreach (var ped in WorldPeds)
         {
-            if (Incidents.Exists(x => x.Cops.Contains(ped)) || !ped.IsInCombat ||
+            if (Incidents.Exists(x => x.Cops.Contains(ped) || x.Enemies.Contains(ped)) || !ped.IsInCombat ||
                 ped.IsInCombatAgainst(Me.Ped))
             {
                 continue;
@@ -245,7 +245,11 @@ public class IncidentManager : Script
                         newInc.WantedLevel = 3;
                     }
 
-                    Incidents.Add(newInc);
+                    if (!Incidents.Contains(newInc))
+                    {
+                        Incidents.Add(newInc);
+                    }
+
                     enemies.Remove(enemy);
                 }
 
@@ -358,9 +362,10 @@ public class IncidentManager : Script
 
             inc.Cops.RemoveWhere(x => !x.IsUsable() || !x.IsAlive);
 
-            // If the chase's first cop is dead, the enemies flee from another cop. First throws if
-            // no cops remain.
-            if (inc.type == IncidentType.ChaseIncident && inc.originalCop.IsUsable() && !inc.originalCop.IsAlive)
+            // If the chase's first cop is dead, the enemies flee from another cop, when any cop
+            // remains.
+            if (inc.type == IncidentType.ChaseIncident && inc.originalCop.IsUsable() && !inc.originalCop.IsAlive &&
+                inc.Cops.Count > 0)
             {
                 foreach (var enemy in inc.Enemies)
                 {
@@ -375,7 +380,7 @@ public class IncidentManager : Script
             var enemyQ = (int) Math.Round((double) inc.Enemies.Count * 1.25);
             MaxQ = MaxQ < enemyQ ? enemyQ : MaxQ;
 
-            if (inc.RespondingUnits.Capacity != MaxQ)
+            if (inc.RespondingUnits.Capacity != MaxQ && MaxQ >= inc.RespondingUnits.Count)
             {
                 inc.RespondingUnits.Capacity = MaxQ;
             }
