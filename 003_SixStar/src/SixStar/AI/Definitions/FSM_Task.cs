@@ -301,6 +301,7 @@ namespace SixStar.AI.Definitions
                     // first so that its own OnExit runs.
                     Subtask?.Abort();
                     Subtask = NextSubtask;
+                    NextSubtask = null;
                 }
                 else if (Flags.HasFlag(FSM_Flags.DeleteSubtask))
                 {
@@ -340,9 +341,8 @@ namespace SixStar.AI.Definitions
                 Subtask?.Abort();
                 return false;
             }
-            // The post-process is gated by SkipPreProcess, not SkipPostProcess, so setting
-            // SkipPostProcess alone has no effect here.
-            if (!Flags.HasFlag(FSM_Flags.SkipPreProcess) && ProcessPostFSM() == FSM_Return.Quit)
+            // The post-process is gated by SkipPostProcess, independently of SkipPreProcess.
+            if (!Flags.HasFlag(FSM_Flags.SkipPostProcess) && ProcessPostFSM() == FSM_Return.Quit)
             {
                 Flags |= FSM_Flags.HasEnded;
                 return false;
