@@ -573,7 +573,7 @@ namespace SixStar.AI.Definitions
                 // Try to catch the dictionary in between paratrooper spawns, if not, recheck on next iteration.
                 if (StreamingController.Load(DictionarySkydive))
                 {
-                    Vector3 deployLocation = FindLocationForDeployment(vTargetPosition);
+                    Vector3 deployLocation = FindLocationForDeployment(vTargetPosition, pCurrentTarget != Me.Ped ? Spawned.Incident : null);
                     // A zero location skips registration, and the seat is tried again on the next
                     // update.
                     if (deployLocation != Vector3.Zero)
