@@ -66,7 +66,7 @@ namespace SixStar.AI.Definitions
 		private bool IsSubmarineBeached()
 		{
 			if (!Vehicle.IsStopped) return false;
-			if (Vehicle.SubmersionLevel >= 0f) return false;
+			if (Vehicle.SubmersionLevel > 0f) return false;
 
 			return true;
 		}
