@@ -105,9 +105,8 @@ namespace SixStar.AI
                 return false;
             }
             Ped target = Pilot.CombatTarget;
-            // This turns the light away from the player and keeps it only for other combat
-            // targets.
-            if (target == Me.Ped)
+            // The pilot needs a combat target to point the light at.
+            if (target == null)
             {
                 return false;
             }
