@@ -327,7 +327,6 @@ namespace SixStar.Helpers
             }
 
             // > 25% Chance to avoid pulled over vehicle
-            bPulledOver = false;
             if (bPulledOver && RandomNumber.GetFloat(0.0, 1.0) > 0.25f)
             {
                 bPulledOver = false;
