@@ -86,6 +86,7 @@ namespace SixStar.Helpers
         {
             // Both headings are normalized to [0, 360) before the absolute difference is taken.
             var deltaAngle = System.Math.Abs(GetAngleBetweenTwoPoints((Vector2)position, (Vector2)target).Normalize() - direction.Normalize());
+            deltaAngle = System.Math.Min(deltaAngle, 360.0f - deltaAngle);
             return deltaAngle < angle;
         }
 
