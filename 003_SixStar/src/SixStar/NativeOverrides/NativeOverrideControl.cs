@@ -504,9 +504,9 @@ namespace SixStar.NativeOverrides
             : base(hash, Name)
         {
             ScriptsUsed = new HashSet<int>();
-            // The constructor argument counts 8-byte argument slots; it is stored as a byte count.
-            // For example 3 gives 24, and the loop over it reads 24 slots.
-            numArgs = argNum * 8;
+            // The constructor argument counts 8-byte argument slots; it is stored as a slot count.
+            // For example 3 gives 3, and the loop over it reads 3 slots.
+            numArgs = argNum;
         }
 
         public void RegisterScript(string scriptName)
