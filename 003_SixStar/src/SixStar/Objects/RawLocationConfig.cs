@@ -45,7 +45,7 @@ namespace SixStar.Objects
                 return;
             // A cycle is logged and then treated as fully imported, so recursion stops instead of
             // looping.
-            if (Circular)
+            if (Circular || HasCircularParent(rawConfigs))
             {
                 Log.Write(false, Log.Level.ERROR, "RawLocationConfig", $"Location {Name} has circular dependencies");
                 ImportedParent = true;
@@ -93,6 +93,22 @@ namespace SixStar.Objects
                 FireEmergency = parent.FireEmergency;
             Circular = false;
             ImportedParent = true;
+        }
+
+        /// <summary>
+        /// Walks the parent chain by name and reports whether it revisits any location.
+        /// </summary>
+        private bool HasCircularParent(Dictionary<string, RawLocationConfig> rawConfigs)
+        {
+            var seen = new HashSet<string> { Name };
+            var current = Parent;
+            while (current != null && rawConfigs.TryGetValue(current, out RawLocationConfig next))
+            {
+                if (!seen.Add(current))
+                    return true;
+                current = next.Parent;
+            }
+            return false;
         }
 
         /// <summary>
