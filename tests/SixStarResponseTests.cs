@@ -30,10 +30,17 @@ public class SixStarResponseTests
 	public void StartReadsTheIniAndEveryDataFileAndAZoneTheZonesLackGetsTheNullLocation()
 	{
 		using var game = new TestGame();
+		// Locations of a second file, one of them a child of the first file's city, two of them each other's parent.
+		game.Write("scripts/SixStarResponse/ResponseLocations2.xml", "<SixStarResponse><ResponseLocations><Location><Name>harbor</Name><Parent>city</Parent></Location>"
+			+ "<Location><Name>loop1</Name><Parent>loop2</Parent></Location><Location><Name>loop2</Name><Parent>loop1</Parent></Location></ResponseLocations></SixStarResponse>");
+		game.Write("scripts/SixStarResponse/ResponseDispatchLocations2.xml", "<SixStarResponse><ResponseDispatchLocations><Location><Name>harbor</Name><Parent>city</Parent></Location>"
+			+ "</ResponseDispatchLocations></SixStarResponse>");
 		game.Start();
-		foreach (var loaded in new[] { "settings successfully loaded from INI", "3 Loadouts", "6 Peds", "5 vehicles", "2 Vehicles available to control",
-			"2 ResponseSpawnInfos", "5 Vgroups", "Location Data loaded, 5", "2 zones", "1 Classes", "1 Props", "1 Roadblocks", "3 Dispatch groups", "1 sets added" })
+		foreach (var loaded in new[] { "settings successfully loaded from INI", "3 Loadouts", "6 Peds", "5 vehicles", "2 Vehicles available to control", "2 ResponseSpawnInfos",
+			"5 Vgroups", "<ResponseLocations>: Location Data loaded, 8", "<ResponseDispatchLocations>: Location Data loaded, 6", "Location loop1 has circular dependencies",
+			"2 zones", "1 Classes", "1 Props", "1 Roadblocks", "3 Dispatch groups", "1 sets added" })
 			Assert.Contains(loaded, game.ModLog);
+		Assert.DoesNotContain("nonexistent parent", game.ModLog);
 
 		var output = game.Run("zone PALETO Countryside 1000 1000 2000 2000", "player 1500 1500 30", "wanted 1", "wait 15000");
 

@@ -330,16 +330,14 @@ namespace SixStar
                             linfo.WeaponSets.TrimExcess();
                             if(loadout.Element("WeaponSets").Attribute("IgnoreBWStunGun") != null)
                             {
-                                // The flag receives the success of the parse, not the parsed
-                                // value. IgnoreBWStunGun="false" therefore still sets it to true,
-                                // and only text that is not a boolean sets it to false.
-                                linfo.IgnoreBWStunGun = bool.TryParse(loadout.Element("WeaponSets").Attribute("IgnoreBWStunGun").Value, out bool stungun);
+                                // The flag receives the parsed value. Text that is not a boolean
+                                // sets it to false.
+                                linfo.IgnoreBWStunGun = bool.TryParse(loadout.Element("WeaponSets").Attribute("IgnoreBWStunGun").Value, out bool stungun) && stungun;
                             }
                             if(loadout.Element("WeaponSets").Attribute("RemoveAllWeapons") != null)
                             {
-                                // Same rule as above: any valid boolean text, including "false",
-                                // turns RemoveAllWeapons on.
-                                linfo.RemoveAllWeapons = bool.TryParse(loadout.Element("WeaponSets").Attribute("RemoveAllWeapons").Value, out bool takeallweapons);
+                                // Same rule as above for RemoveAllWeapons.
+                                linfo.RemoveAllWeapons = bool.TryParse(loadout.Element("WeaponSets").Attribute("RemoveAllWeapons").Value, out bool takeallweapons) && takeallweapons;
                             }
                             // On a duplicate tag, the first loadout read is kept and the later one
                             // is discarded.
@@ -1788,12 +1786,12 @@ namespace SixStar
                 Log.Write(true, Log.Level.ERROR, ResponseLocations, $"ERROR: {e}");
                 return;
             }
+            var rawconfigs = new Dictionary<string, RawLocationConfig>();
             foreach(var filepath in filepaths)
             {
                 try
                 {
                     var elements = XDocument.Load(filepath).Element("SixStarResponse").Elements(ResponseLocations).Elements("Location");
-                    var rawconfigs = new Dictionary<string, RawLocationConfig>();
                     foreach(var element in elements)
                     {
                         try
@@ -1812,18 +1810,25 @@ namespace SixStar
                             Log.Write(true, Log.Level.ERROR, ResponseLocations, $"ERROR: {e}");
                         }
                     }
-                    // all raw locations loaded to this point.
-                    // this step just ensures that all locations are compiled correctly
-                    // such as ensuring parents are taken into account, and finished locations stored.
-                    Storage.LocationConfigDictionary = new Dictionary<string, LocationConfig>();
-                    foreach(var rawconfig in rawconfigs)
-                    {
-                        // Compile receives the whole raw map of this file so that it can follow
-                        // Parent names. Keys are already lower case, as ReadLocationConfig lowers
-                        // Name.
-                        var computedconfig = rawconfig.Value.Compile(rawconfigs);
-                        Storage.LocationConfigDictionary[rawconfig.Key] = computedconfig;
-                    }
+                }
+                catch(Exception e)
+                {
+                    Log.Write(true, Log.Level.ERROR, ResponseLocations, $"ERROR: {e}");
+                }
+            }
+            // all raw locations loaded to this point.
+            // this step just ensures that all locations are compiled correctly
+            // such as ensuring parents are taken into account, and finished locations stored.
+            Storage.LocationConfigDictionary = new Dictionary<string, LocationConfig>();
+            foreach(var rawconfig in rawconfigs)
+            {
+                try
+                {
+                    // Compile receives the whole raw map of all files so that it can follow
+                    // Parent names. Keys are already lower case, as ReadLocationConfig lowers
+                    // Name.
+                    var computedconfig = rawconfig.Value.Compile(rawconfigs);
+                    Storage.LocationConfigDictionary[rawconfig.Key] = computedconfig;
                 }
                 catch(Exception e)
                 {
@@ -2279,9 +2284,9 @@ namespace SixStar
                                 var type = toplevel.Attribute("Type").Value.ToLowerInvariant();
                                 if(type == "reporter")
                                 {
-                                    // The reporter list is recreated on every reporter Model, so
-                                    // only the last reporter entry stays in it.
-                                    block.NewsCrew.ReporterModels = new WeightedList<PedSpawnInfo>();
+                                    // The reporter list is created on the first reporter Model,
+                                    // and later reporter entries are added to it.
+                                    block.NewsCrew.ReporterModels ??= new WeightedList<PedSpawnInfo>();
                                     if(!Storage.PedSpawnInfoDictionary.TryGetValue(toplevel.Value, out var pinfo))
                                     {
                                         // A tag that is not in the ped table is used directly as a
@@ -2300,10 +2305,10 @@ namespace SixStar
                                 }
                                 if(type == "cameraman")
                                 {
-                                    // The cameraman list follows the same rule as reporters: last
-                                    // entry wins, and an unknown tag becomes a raw model with
-                                    // weight 1.
-                                    block.NewsCrew.CameramanModels = new WeightedList<PedSpawnInfo>();
+                                    // The cameraman list follows the same rule as reporters:
+                                    // entries accumulate, and an unknown tag becomes a raw model
+                                    // with weight 1.
+                                    block.NewsCrew.CameramanModels ??= new WeightedList<PedSpawnInfo>();
                                     if(!Storage.PedSpawnInfoDictionary.TryGetValue(toplevel.Value, out var pinfo))
                                     {
                                         var temppinfo = new PedSpawnInfo(toplevel.Value)
@@ -2320,10 +2325,10 @@ namespace SixStar
                                 }
                                 if(type == "vehicle")
                                 {
-                                    // The vehicle list follows the same rule: last entry wins, and
-                                    // an unknown tag becomes a bare VehicleInfo named after the
+                                    // The vehicle list follows the same rule: entries accumulate,
+                                    // and an unknown tag becomes a bare VehicleInfo named after the
                                     // model.
-                                    block.NewsCrew.VehicleModels = new WeightedList<VehicleInfo>();
+                                    block.NewsCrew.VehicleModels ??= new WeightedList<VehicleInfo>();
                                     if(!Storage.VehicleInfoDictionary.TryGetValue(toplevel.Value, out var vinfo))
                                     {
                                         var tempvinfo = new VehicleInfo(toplevel.Value)
@@ -2634,12 +2639,12 @@ namespace SixStar
         {
             string filemask = "ResponseDispatchLocations*.xml";
             Log.Write(false, Log.Level.INFO, ResponseDispatchLocations, "Loading Dispatch Locations...");
+            var rawconfigs = new Dictionary<string, RawLocationConfig>();
             foreach(var filepath in Directory.GetFiles(CfgDir, filemask, SearchOption.TopDirectoryOnly))
             {
                 try
                 {
                     var elements = XDocument.Load(filepath).Element("SixStarResponse").Elements(ResponseDispatchLocations).Elements("Location");
-                    var rawconfigs = new Dictionary<string, RawLocationConfig>();
                     foreach(var element in elements)
                     {
                         try
@@ -2658,15 +2663,22 @@ namespace SixStar
                             Log.Write(true, Log.Level.ERROR, ResponseDispatchLocations, $"ERROR: {e}");
                         }
                     }
-                    // all raw locations loaded to this point.
-                    // this step just ensures that all locations are compiled correctly
-                    // such as ensuring parents are taken into account, and finished locations stored.
-                    Storage.DispatchLocationConfigDictionary = new Dictionary<string, LocationConfig>();
-                    foreach(var rawconfig in rawconfigs)
-                    {
-                        var computedconfig = rawconfig.Value.Compile(rawconfigs);
-                        Storage.DispatchLocationConfigDictionary[rawconfig.Key.ToLowerInvariant()] = computedconfig;
-                    }
+                }
+                catch(Exception e)
+                {
+                    Log.Write(true, Log.Level.ERROR, ResponseDispatchLocations, $"ERROR: {e}");
+                }
+            }
+            // all raw locations loaded to this point.
+            // this step just ensures that all locations are compiled correctly
+            // such as ensuring parents are taken into account, and finished locations stored.
+            Storage.DispatchLocationConfigDictionary = new Dictionary<string, LocationConfig>();
+            foreach(var rawconfig in rawconfigs)
+            {
+                try
+                {
+                    var computedconfig = rawconfig.Value.Compile(rawconfigs);
+                    Storage.DispatchLocationConfigDictionary[rawconfig.Key.ToLowerInvariant()] = computedconfig;
                 }
                 catch(Exception e)
                 {
