@@ -252,8 +252,9 @@ namespace SixStar
         /// </summary>
         public static void Unhook()
         {
-            CurrentController?.Dispose();
+            var controller = CurrentController;
             CurrentController = null;
+            controller?.Dispose();
 
             hook?.Dispose();
             hook = null;
@@ -339,20 +340,23 @@ namespace SixStar
         {
             if (!disposedValue)
             {
-                // Frees each set's hash arrays before the block that points at them.
-                foreach (var set in vehicleSets.Values)
+                lock (vscLock)
                 {
-                    var vSet = Marshal.PtrToStructure<VehicleSet>(set);
-                    Marshal.FreeHGlobal(vSet.Vehicles.Hashes);
-                    Marshal.FreeHGlobal(vSet.Peds.Hashes);
-                    Marshal.FreeHGlobal(vSet.Objects.Hashes);
-                    Marshal.DestroyStructure<VehicleSet>(set);
-                    Marshal.FreeHGlobal(set);
+                    // Frees each set's hash arrays before the block that points at them.
+                    foreach (var set in vehicleSets.Values)
+                    {
+                        var vSet = Marshal.PtrToStructure<VehicleSet>(set);
+                        Marshal.FreeHGlobal(vSet.Vehicles.Hashes);
+                        Marshal.FreeHGlobal(vSet.Peds.Hashes);
+                        Marshal.FreeHGlobal(vSet.Objects.Hashes);
+                        Marshal.DestroyStructure<VehicleSet>(set);
+                        Marshal.FreeHGlobal(set);
+                    }
+                    // On the finalizer path the dictionary is left as is; its native memory is already
+                    // freed.
+                    if (disposing)
+                        vehicleSets.Clear();
                 }
-                // On the finalizer path the dictionary is left as is; its native memory is already
-                // freed.
-                if (disposing)
-                    vehicleSets.Clear();
                 disposedValue = true;
             }
         }
