@@ -669,7 +669,7 @@ public class BetterChasesMessageQueue : Script
 
         // When the mod is disabled, queued messages stay in the queue and are not discarded. The
         // same happens under the warrant/chase flag combination tested here.
-        if (SixStarResponse.Disabled || !BetterChases.ArrestWarrantsEnabled && BetterChases.BetterChasesEnabled) return;
+        if (SixStarResponse.Disabled || !BetterChases.ArrestWarrantsEnabled && !BetterChases.BetterChasesEnabled) return;
 
         HandleMessages();
     }
