@@ -574,11 +574,13 @@ public partial class SixStarResponse : Script
 
             // An unknown zone name, including the "null" fallback from GetResponseGeographyLand,
             // aborts the tick with an exception rather than spawning with stale data.
-            if (!Storage.DispatchLocationConfigDictionary.TryGetValue(newZone, out CurrentDispatchLocation))
+            if (!Storage.DispatchLocationConfigDictionary.TryGetValue(newZone, out LocationConfig dispatchLocation))
             {
                 Log.Write(true, Log.Level.ERROR, "ResponseDispatchLocations", "Location " + newZone + " does not exist!");
                 throw new KeyNotFoundException("SixStarResponse: Location " + newZone + " does not exist!");
             }
+
+            CurrentDispatchLocation = dispatchLocation;
 
             PlayerAirRadar();
 
