@@ -75,6 +75,10 @@ public class SixStar_AI_Main {
 				v.Value.Pilot.Task.FleeFrom(Me.Ped);
 				// This stops the flee task from being replaced by ambient combat AI.
 				v.Value.Pilot.AlwaysKeepTask = true;
+				AIVehicles.Remove(v.Value.Vehicle);
+				v.Value.Vehicle.SetPersistence(false);
+				v.Value.Pilot.SetPersistence(false);
+				v.Value.Gunner.SetPersistence(false);
 				if (v.Value.Vehicle.Model.IsPlane) {
 					Native.Call(GTA.Native.Hash.TASK_PLANE_MISSION, v.Value.Pilot, v.Value.Vehicle, 0, 0, 0, 0, 0, 8, 60f, 0f, 90f, 0, 200f);
 				}
@@ -82,8 +86,8 @@ public class SixStar_AI_Main {
 					v.Value.Vehicle.HeliMission(Me.Ped, 8, 30f, -1f, 30f, 30);
 				}
 			}
-			// Clearing the list here leaves the Vehicle entries in AIVehicles, so Add keeps
-			// rejecting those vehicles.
+			// Each Vehicle entry was already removed from AIVehicles above, so Add accepts those
+			// vehicles again.
 			vList.Clear();
 		}
 	}
@@ -146,8 +150,8 @@ public class SixStar_AI_Main {
 		}
 
 		// Drive-by firing is switched off while the player is not wanted, or while BetterChases
-		// requires lethal force authorisation that has not been given. Lines 142 and 143 switch it
-		// back on unless the flee check below returns first.
+		// requires lethal force authorisation that has not been given. It is switched back on
+		// further below only when neither condition holds.
 		if (!Me.IsWanted || BetterChasesEnabled && RequireLethalForceAuthorization && !DeadlyForceAuthorized) {
 			aiV.Pilot.SetCombatAbility(CombatAttributes.BF_CanDoDrivebys, false);
 			aiV.Gunner.SetCombatAbility(CombatAttributes.BF_CanDoDrivebys, false);
@@ -167,10 +171,11 @@ public class SixStar_AI_Main {
 			return true;
 		}
 
-		// This turns drive-bys back on on every tick, undoing the restriction at line 126 when the
-		// flee check does not apply.
-		aiV.Pilot.SetCombatAbility(CombatAttributes.BF_CanDoDrivebys, true);
-		aiV.Gunner.SetCombatAbility(CombatAttributes.BF_CanDoDrivebys, true);
+		// This turns drive-bys back on only when the restriction above does not apply.
+		if (Me.IsWanted && !(BetterChasesEnabled && RequireLethalForceAuthorization && !DeadlyForceAuthorized)) {
+			aiV.Pilot.SetCombatAbility(CombatAttributes.BF_CanDoDrivebys, true);
+			aiV.Gunner.SetCombatAbility(CombatAttributes.BF_CanDoDrivebys, true);
+		}
 		switch (ai.Type) {
 		case AIType.Buzzard:
 			Constant.BuzzardAI(aiV);
@@ -200,6 +205,7 @@ public class SixStar_AI_Main {
 			Constant.LewdadAI(aiV);
 			break;
 		case AIType.Ground:
+		case AIType.Guncar:
 			Constant.GroundAI(aiV);
 			break;
 		case AIType.Sub:
@@ -594,9 +600,9 @@ public class SixStar_AI_Main {
 				return;
 			}
 			if (Me.Ped.IsInVehicle() && Me.CurrentVehicle.Model.IsAirVehicle()) {
-				// This loop blocks the whole script in 100 ms steps for as long as the jet sits in
-				// the player's forward box, which runs 2000 ahead and 10 to each side.
-				while (Me.Ped.IsThisEntityInFront(aiV.Vehicle, PlayerInFrontMin, PlayerInFrontMax)) {
+				// One dodge step is applied per tick while the jet sits in the player's forward
+				// box, which runs 2000 ahead and 10 to each side.
+				if (Me.Ped.IsThisEntityInFront(aiV.Vehicle, PlayerInFrontMin, PlayerInFrontMax)) {
 					write(true, "Dodging target!!! " + World.GetGroundHeight(aiV.Vehicle.Position));
 					// Below 100 above the ground the jet is forced upward. Higher up it is pushed
 					// into a dive using JetDiveDirection and JetDiveRotation.
