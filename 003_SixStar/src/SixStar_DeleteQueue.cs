@@ -65,11 +65,12 @@ public class SixStar_DeleteQueue : Script {
             s.Vehicle.RemoveBlip("DQ time");
 
             if (s.Vehicle != null) {
-                // Occupied by the player: the vehicle is not re-added to the kept list, so it
-                // leaves the queue without deletion.
+                // Occupied by the player: the vehicle is kept in the queue with a later delete time.
                 if (!Me.Ped.IsOnFoot && Me.Ped.IsInVehicle(s.Vehicle)) {
                     Log.Write(true, s.Guid, "Player is in this vehicle... delaying delete date by 60 seconds");
                     s.Vehicle.SetPersistence(false);
+                    s.DeleteTime = Time.FutureFromSeconds(60);
+                    tempList.Add(s);
                     continue;
                 }
 
@@ -94,12 +95,16 @@ public class SixStar_DeleteQueue : Script {
                         }
 
 
-                        // Same threshold as above; an empty vehicle inside it is neither deleted
-                        // nor kept, so it leaves the queue still in the world.
+                        // Same threshold as above; an empty vehicle inside it is kept for another
+                        // 20 seconds.
                         if (s.Vehicle.Position.DistanceTo(Me.Position) > (s.Vehicle.IsAlive ? 125f : 75f) +
                             (SixStarResponse.PreventNearbyDeletion ? 125f : 0)) {
                             Log.Write(true, s.Guid, "Deleting vehicle {0}", s.Vehicle.FriendlyName);
                             s.Vehicle.RemoveEntity();
+                        } else {
+                            s.DeleteTime = Time.FutureFromSeconds(20);
+                            tempList.Add(s);
+                            continue;
                         }
                     } else {
                         Log.Write(true, s.Guid, "Player is still wanted and the vehicle is in view. delaying delete date by 20 seconds");
