@@ -248,7 +248,7 @@ public class SixStar_EntityMonitor : Script
 					// Untracked ambient peds take their blip settings from the per-model table.
 					// The indexer is used directly, so it is assumed to return null for an unknown
 					// model rather than throw.
-					b = Storage.PedSpawnInfoModelDictionary[p.Model].BlipInf;
+					b = Storage.PedSpawnInfoModelDictionary[p.Model]?.BlipInf;
 				}
 
 				if (b != null)
@@ -354,7 +354,7 @@ public class SixStar_EntityMonitor : Script
 
 				try
 				{
-					var sswep = pedsi.WeaponSets.Find(a => !a.DoNotSpawnAmbiently).Weapons
+					var sswep = pedsi.WeaponSets.Find(a => !a.DoNotSpawnAmbiently && a.Weapons.GetList().Exists(b => b.WeaponHash == (int)currentWeapon.Hash)).Weapons
 						.GetRandomElementMatchingPredicate(x => x.WeaponHash == (int)currentWeapon.Hash);
 					ped.Weapons.Remove(currentWeapon.Hash);
 					ped.GiveWeaponWithAttachments((int)currentWeapon.Hash, 5000, true, sswep.Components);
@@ -368,6 +368,8 @@ public class SixStar_EntityMonitor : Script
 			}
 
 			ped.Weapons.RemoveAll();
+			changed = false;
+			newLongArm = null;
 
 			// Every ambient set gives one weapon. Drivers skip passenger-only sets. Peds in a
 			// helicopter always get a set's first weapon instead of a random one.
