@@ -139,8 +139,11 @@ public class SixStar_SpawnQueue : Script
         {
             // Items created with a spawn override skip the wanted-level vehicle caps.
             if(!s.OverrideCap)
-                if (CheckCaps()) 
+                if (CheckCaps())
+                {
+                    SixStar_EntityMonitor.JuggernautsInSpawnQueue -= JuggCount(s);
                     return;
+                }
 
             Log.Write(true,s.Guid,  "Spawning a {0}({1}) now, Time:{2} Current:{3} | QueueSize: {4}", s.VehicleName, s.Vinfo.VehicleString, s.CreateAt, Time.Current, Queue.Count);
             CurrentlySpawning = true;
@@ -150,8 +153,7 @@ public class SixStar_SpawnQueue : Script
             s.Vehicle = SixStarResponse.GenerateVehicle(s.Vinfo, s.Lvg.VehSpawnInfo.MinDistance, s.Lvg.VehSpawnInfo.MaxDistance, s.Guid, s.IncidentPed);
 
             // If the vehicle cannot be created, the item goes back into the queue. Add re-sorts it
-            // by its new CreateAt, and the in-queue counter goes up again even though Add does not
-            // increment it here.
+            // by its new CreateAt, and the in-queue counter goes up again.
             if (!s.Vehicle.IsUsable()) 
             {
                 Log.Write(true,s.Guid, "Unable to spawn this vehicle, retrying in 5 seconds...");
@@ -159,20 +161,19 @@ public class SixStar_SpawnQueue : Script
                 if (s.RetryCount > 2)
                 {
                     Log.Write(true, s.Guid, "tried 2 times and it couldn't spawn, skipping..");
+                    SixStar_EntityMonitor.JuggernautsInSpawnQueue -= JuggCount(s);
                     CurrentlySpawning = false;
                     return;
                 }
                 s.RetryCount += 1;
                 s.CreateAt = Time.FutureFromSeconds(5);
                 s.Delete = false;
-                Queue.Add(s);
+                if (Queue.Add(s))
+                    s.VSpawn.CurrentlyInSpawnQueue++;
 
                 CurrentlySpawning = false;
                 return;
             }
-            // A successful vehicle spawn resets the count, so only consecutive failures lead to
-            // the item being skipped.
-            s.RetryCount = 0;
 
             s.Passengers = SixStarResponse.CreatePedsInVehicle(s.Vehicle, s.Vinfo, true);
             
@@ -199,18 +200,24 @@ public class SixStar_SpawnQueue : Script
                 if (s.RetryCount > 2)
                 {
                     Log.Write(true, s.Guid, "tried 2 times and it couldn't spawn, skipping..");
+                    SixStar_EntityMonitor.JuggernautsInSpawnQueue -= JuggCount(s);
                     CurrentlySpawning = false;
                     return;
                 }
                 s.RetryCount += 1;
                 s.CreateAt = Time.FutureFromSeconds(5);
                 s.Delete = false;
-                Queue.Add(s);
+                if (Queue.Add(s))
+                    s.VSpawn.CurrentlyInSpawnQueue++;
 
                 CurrentlySpawning = false;
                 return;
             }
             
+            // A successful vehicle and crew spawn resets the count, so only consecutive failures
+            // lead to the item being skipped.
+            s.RetryCount = 0;
+
             s.Vehicle.EngineRunning = true;
             Log.Write(true, s.Guid, $"Passenger Count: {s.Passengers.Count}");
             s.Vehicle.SetPersistence(true);
@@ -257,7 +264,10 @@ public class SixStar_SpawnQueue : Script
                 // The item is re-queued in a form that matches its origin: a wanted response with
                 // a 1 s override, or an incident response.
                 if (s.IncidentPed == null)
+                {
+                    SixStar_EntityMonitor.JuggernautsInSpawnQueue -= JuggCount(s);
                     CreateSpawnQueueItem(s, 1, false);
+                }
                 else
                     CreateSpawnQueueItem(s.IncidentPed, null, s, IncidentManager.IncidentType.RegularIncident);
 
@@ -586,7 +596,7 @@ public class SixStar_SpawnQueue : Script
                     Respawns = s.Respawns,
                 };
 
-            int juggs = v.Vinfo.Peds.Values.SelectMany(kpv => kpv.GetList()).Count(item => Storage.PedSpawnInfoDictionary[item].Juggernaut);
+            int juggs = JuggCount(v);
             Log.Write(true, v.Guid, "Spawn has {0} juggs", juggs);
 
             // Juggernauts are reserved when the item is queued. Once the queued plus spawned count
@@ -647,8 +657,10 @@ public class SixStar_SpawnQueue : Script
 
             if (lvglist != null)
                 result = SixStarResponse.GetRandomVehicleGroups(lvglist, out lvg);
+            else
+                result = s.VSpawn;
             
-            // When only s is passed, lvglist is null and result stays null, so no item is made.
+            // When only s is passed, lvglist is null and the vehicle group of s is reused.
             if (result == null)
                 return null;
             
@@ -743,6 +755,11 @@ public class SixStar_SpawnQueue : Script
         var sum = lvgList.Sum(locationGroup => locationGroup.ActualMax);
         // A location whose groups add up to 0 still allows 5 vehicles.
         return sum == 0 ? 5 : sum;
+    }
+
+    private static int JuggCount(Spawned s)
+    {
+        return s.Vinfo.Peds.Values.SelectMany(kpv => kpv.GetList()).Count(item => Storage.PedSpawnInfoDictionary[item].Juggernaut);
     }
 
     private static void write(string message)
