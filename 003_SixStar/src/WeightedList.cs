@@ -111,8 +111,8 @@ public class WeightedList<T> {
     }
 
     public T GetRandomElementMatchingPredicate(Predicate<T> predicate) {
-        // With one item this returns it without testing the predicate.
-        if (_list.Count == 1)
+        // With one matching item this returns it without drawing a random number.
+        if (_list.Count == 1 && predicate(_list[0]))
             return _list[0];
 
         var possibleItems = new List<T>();
@@ -145,7 +145,7 @@ public class WeightedList<T> {
     }
 
     public int GetRandomIndexMatchingPredicate(Predicate<T> predicate) {
-        if (_list.Count == 1)
+        if (_list.Count == 1 && predicate(_list[0]))
             return 0;
 
         var possibleIdexes = new List<int>();
