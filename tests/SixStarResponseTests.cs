@@ -35,6 +35,9 @@ public class SixStarResponseTests
 			+ "<Location><Name>loop1</Name><Parent>loop2</Parent></Location><Location><Name>loop2</Name><Parent>loop1</Parent></Location></ResponseLocations></SixStarResponse>");
 		game.Write("scripts/SixStarResponse/ResponseDispatchLocations2.xml", "<SixStarResponse><ResponseDispatchLocations><Location><Name>harbor</Name><Parent>city</Parent></Location>"
 			+ "</ResponseDispatchLocations></SixStarResponse>");
+		// The air group's pilot over a vehicle of ResponseVehicles.xml: the vehicle elsewhere keeps its own crew's models.
+		var groups = "scripts/SixStarResponse/ResponseDispatchGroups.xml";
+		game.Write(groups, game.Read(groups).Replace("<Vehicle>polmav</Vehicle>", "<Vehicle>lspd_car</Vehicle>"));
 		game.Start();
 		foreach (var loaded in new[] { "settings successfully loaded from INI", "3 Loadouts", "6 Peds", "5 vehicles", "2 Vehicles available to control", "2 ResponseSpawnInfos",
 			"5 Vgroups", "<ResponseLocations>: Location Data loaded, 8", "<ResponseDispatchLocations>: Location Data loaded, 6", "Location loop1 has circular dependencies",
@@ -47,6 +50,7 @@ public class SixStarResponseTests
 		Assert.Matches(@"zone name paleto>: +is missing from responsezones\.xml!", game.ModLog);
 		Assert.Equal("NULL | Wanted Level: 1 | Flags: None", Classes(game.ModLog).Single());
 		Assert.Single(TestGame.Created(output, "police"));
+		Assert.DoesNotContain("s_m_y_pilot_01", output);
 	}
 
 	[Fact]

@@ -2504,10 +2504,10 @@ namespace SixStar
                             {
                                 var multi = int.Parse(VehicleElement.Attribute("Multi")?.Value ?? "1");
                                 string vehicleTag = VehicleElement.Value.ToLowerInvariant();
-                                // A known vehicle tag reuses the stored VehicleInfo object. The
-                                // pilot block below rewrites its seats, passenger count, despawn
-                                // distance and PopCycle flag in place, so those changes also show
-                                // wherever else that object is used.
+                                // A known vehicle tag reuses a copy of the stored VehicleInfo. The
+                                // pilot block below rewrites the copy's seats, passenger count,
+                                // despawn distance and PopCycle flag, and gives it a ped model set
+                                // of its own, so the stored vehicle stays as it is.
                                 if(Storage.VehicleInfoDictionary.TryGetValue(vehicleTag, out var vinfo))
                                 {
                                     for(int i = 0; i < multi; i++)
@@ -2534,9 +2534,8 @@ namespace SixStar
                                             { VehicleSeat.LeftRear, passengerslist },
                                             { VehicleSeat.RightRear, passengerslist },
                                         };
-                                            // PedModels grows by one pilot and one name per ped on
-                                            // every repetition. For example, Multi 2 with two peds
-                                            // adds six names.
+                                            // PedModels holds the pilot's and the peds' models.
+                                            vinfo.PedModels = new HashSet<Model>();
                                             vinfo.PedModels.Add(temp.Pilot.Value.ModelName);
                                             temp.PedInfos.ForEach(info =>
                                             {

@@ -607,7 +607,8 @@ namespace SixStar.AI.Definitions
 			Door = null;
 
 			Scene = null;
-			Vehicle = null;
+			// Lifts the removal block that an entry scene put on the vehicle.
+			ClearVehicle();
 		}
 
 		private bool ShouldLeaveVehicle(Vehicle pVehicle, Ped pTarget)
@@ -1083,7 +1084,7 @@ namespace SixStar.AI.Definitions
 				float fDistNewTarget = vDogPosition.DistanceTo(newTarget.Position);
 
 				// Prevent target from rapidly switching targets that are 'closer', a target may only replace another if it's actively being detected
-				if (fDistOldTarget < fDistNewTarget)
+				if (fDistNewTarget < fDistOldTarget)
 				{
 					if (targetting.FindTarget(oldTarget) != null)
 						newTarget = oldTarget;
@@ -1820,7 +1821,7 @@ namespace SixStar.AI.Definitions
 
 			// The vehicle is kept in the world while the scene is attached to it.
 			// EnterVehicle_OnUpdate releases it if the player stops playing, and ClearVehicle
-			// releases it on exit.
+			// releases it once the dog is warped in or on exit.
 			Vehicle.SetConfigFlag(VehicleConfigFlags.CannotRemoveFromWorld, true);
 		}
 
